@@ -311,6 +311,49 @@ namespace voice_rec
         }
 
         /// <summary>
+        /// Runs a statement whose values are parameters. para is an n x 2 array of name and value
+        /// pairs, such as {"@port", "9001"}; OleDb binds by position, so there each name becomes ?.
+        /// </summary>
+        public void wf_sqldo_para(string sqldo, string[,] para)
+        {
+            try
+            {
+                if (MastSqlConnect.IndexOf("Provider=SQLOLEDB;") == 0)
+                {
+                    using (OleDbConnection connection = new OleDbConnection(MastSqlConnect))
+                    {
+                        connection.Open();
+                        OleDbCommand command = new OleDbCommand(System.Text.RegularExpressions.Regex.Replace(sqldo, @"@\w+", "?"), connection);
+                        for (int i = 0; i < para.Length / 2; i++)
+                        {
+                            command.Parameters.AddWithValue(para[i, 0], para[i, 1]);
+                        }
+                        command.ExecuteNonQuery();
+                        command.Dispose();
+                    }
+                }
+                else
+                {
+                    using (MySqlConnection connection = new MySqlConnection(MastSqlConnect))
+                    {
+                        connection.Open();
+                        MySqlCommand command = new MySqlCommand(sqldo, connection);
+                        for (int i = 0; i < para.Length / 2; i++)
+                        {
+                            command.Parameters.AddWithValue(para[i, 0], para[i, 1]);
+                        }
+                        command.ExecuteNonQuery();
+                        command.Dispose();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + ex.ToString());
+            }
+        }
+
+        /// <summary>
         /// Calls a stored procedure. para is an n x 2 array of name and value pairs. When havejg is
         /// "N" it only executes; otherwise it returns column 0 of the first row, or "" if there is
         /// none.

@@ -231,7 +231,7 @@ namespace voice_rec
                     Socket client;
                     while (1 == 1) 
                     {
-                        IPEndPoint se = new IPEndPoint(IPAddress.Parse("203.0.113.26"), 8077);
+                        IPEndPoint se = new IPEndPoint(IPAddress.Parse(watchserverip), 8077);
                         client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                         try
                         {

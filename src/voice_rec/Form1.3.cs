@@ -192,15 +192,6 @@ namespace voice_rec {
             return ret;
         }
 
-        private string wf_sqlstr(string value) {
-            if (value == null) return value;
-            string escaped = value;
-            if (g_databasetype != "SQL SERVER") {
-                escaped = escaped.Replace("\\", "\\\\");
-            }
-            return escaped.Replace("'", "''");
-        }
-
         private int wf_send_aircontrol(string id, string roomno, string dotime, long devno, string ip, string commandselect) {
             string str = commandselect;
             string[] parts = str.Split(new string[] { ";" }, StringSplitOptions.None);

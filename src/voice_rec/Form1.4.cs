@@ -1023,6 +1023,20 @@ namespace voice_rec
                 }
             }
         }
+        /// <summary>
+        /// "Y" when neither the room nor the IP stands in the sending table with a time within the
+        /// last seconds, else "N".
+        /// </summary>
+        private string wf_checkkfisuse(string roomno, string roomip, int seconds)
+        {
+            string limit = System.DateTime.Now.AddSeconds(-seconds).ToString("yyyy-MM-dd HH:mm:ss");
+            for (int h = 0; h < nowroomqty; h++)
+            {
+                if ((hurryfh[h] == roomno || hurryip[h] == roomip) && limit.CompareTo(hurrytime[h]) < 0)
+                    return "N";
+            }
+            return "Y";
+        }
         private void wf_unsetkfsend(string roomno, string roomip)
         {
             int h = 0;

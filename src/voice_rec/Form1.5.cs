@@ -18,17 +18,6 @@ namespace voice_rec
 {
     public partial class Form1 : Form
     {
-        //转义SQL字符串值
-        private string wf_sqlstr(string value)
-        {
-            // Null is returned unchanged. Single quotes are doubled for both databases.
-            // Backslashes are doubled only for MySQL, because MySQL string literals treat a
-            // backslash as an escape and SQL Server literals do not.
-            if (value == null) return value;
-            if (g_databasetype != "SQL SERVER") value = value.Replace("\\", "\\\\");
-            return value.Replace("'", "''");
-        }
-
         //发送数据线程
         private void wf_senddata(object ss)
         {

@@ -11,10 +11,8 @@ using System.Threading;
 using System.Web.Services;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
-using DatabaseUtil;
 using RestSharp;
 using Microsoft.Win32;
-using Nat.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -196,6 +194,9 @@ namespace voice_rec
                         break;
                     case "催钟服务器IP":
                         hurryserverip = ss[i, 1];
+                        break;
+                    case "手表服务器IP":
+                        watchserverip = ss[i, 1];
                         break;
                     case "报警次数":
                         // int.Parse throws on an empty or non-numeric setting value, and that
@@ -621,7 +622,7 @@ namespace voice_rec
                 if (File.Exists(filename[i])) File.Delete(filename[i]);
             }
 
-            pictureBox1.Image = Image.FromFile(nowpath + "kdxf.bmp");
+            pictureBox1.Image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kdxf.bmp"));
 
             wf_setroom("", "Y");
 

@@ -1,0 +1,62 @@
+#!/usr/bin/env bash
+# voice_rec's one command.
+#   ./run.sh test   installs what the machine lacks, starts MariaDB with the schema, builds, passes the tests
+#   ./run.sh start  the same set-up, then the stand-ins of stubs/ and the program under Mono and Xvfb
+set -euo pipefail
+cd "$(dirname "$0")"
+RUN=/tmp/voice_rec
+SOCK=$RUN/mysqld.sock
+OUT=src/bin/Debug/net48
+mkdir -p "$RUN"
+
+install() {
+  local need=() sudo=
+  [ "$(id -u)" = 0 ] || sudo=sudo
+  command -v mono >/dev/null || need+=(mono-devel)
+  [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need+=(libgdiplus)
+  command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+  command -v mariadbd >/dev/null || need+=(mariadb-server)
+  command -v espeak-ng >/dev/null || need+=(espeak-ng)
+  command -v sox >/dev/null || need+=(sox)
+  command -v cc >/dev/null || need+=(gcc)
+  command -v openssl >/dev/null || need+=(openssl)
+  command -v localedef >/dev/null || need+=(locales)
+  if [ ${#need[@]} -gt 0 ]; then
+    $sudo apt-get update -q
+    DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -q "${need[@]}"
+  fi
+  # The device frames count GBK bytes, as Encoding.Default does on a Chinese Windows;
+  # under Mono it does so in the zh_CN.GBK locale.
+  locale -a | grep -qix zh_CN.gbk || ${sudo:-} localedef -i zh_CN -f GBK zh_CN.GBK
+}
+
+database() {
+  if ! mariadb-admin --socket="$SOCK" -uroot ping >/dev/null 2>&1; then
+    [ -d "$RUN/db/mysql" ] || mariadb-install-db --datadir="$RUN/db" --user="$(whoami)" \
+      --auth-root-authentication-method=normal >"$RUN/install-db.log"
+    setsid nohup mariadbd --datadir="$RUN/db" --socket="$SOCK" --port=3306 --bind-address=127.0.0.1 \
+      --lower-case-table-names=1 --character-set-server=utf8mb4 --collation-server=utf8mb4_general_ci \
+      --pid-file="$RUN/mysqld.pid" --log-error="$RUN/mysqld.err" --user="$(whoami)" >/dev/null 2>&1 &
+    for _ in $(seq 60); do mariadb-admin --socket="$SOCK" -uroot ping >/dev/null 2>&1 && break; sleep 0.5; done
+  fi
+  mariadb --socket="$SOCK" -uroot -e "CREATE DATABASE IF NOT EXISTS bzq CHARACTER SET utf8mb4;
+    CREATE USER IF NOT EXISTS 'bzq'@'127.0.0.1' IDENTIFIED BY 'bzq'; GRANT ALL ON bzq.* TO 'bzq'@'127.0.0.1';"
+  mariadb --socket="$SOCK" -uroot bzq < src/db/schema.sql
+  mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
+}
+
+install
+database
+export LANG=zh_CN.GBK
+case "${1:-}" in
+  test)
+    dotnet build src
+    xvfb-run -a dotnet test tests/voice_rec.Tests
+    ;;
+  start)
+    dotnet build src
+    cd "$OUT"
+    exec xvfb-run -a mono voice_rec.exe
+    ;;
+  *) echo "usage: $0 test|start" >&2; exit 2 ;;
+esac
