@@ -45,16 +45,36 @@ database() {
   mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
 }
 
+# The web stand-in (stubs/web.py) answers the code's .example addresses as its HTTP proxy;
+# files.example's TLS certificate is made here and Mono is told to trust it.
+web() {
+  pkill -f "stubs/web.py" || true
+  rm -rf "$RUN/web"
+  cp -r stubs/webdata "$RUN/web"
+  if [ ! -f "$RUN/files.crt" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=files.example \
+      -addext subjectAltName=DNS:files.example -keyout "$RUN/files.key" -out "$RUN/files.crt" 2>/dev/null
+  fi
+  cert-sync --quiet --user "$RUN/files.crt"
+  setsid nohup python3 stubs/web.py "$RUN/web" 8888 "$RUN/files.crt" "$RUN/files.key" >"$RUN/web.log" 2>&1 &
+  export http_proxy=http://127.0.0.1:8888 no_proxy=localhost,127.0.0.1 VOICE_REC_WEB="$RUN/web"
+}
+
 install
 database
-export LANG=zh_CN.GBK
+export LANG=zh_CN.GBK DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_CLI_UI_LANGUAGE=en
 case "${1:-}" in
   test)
-    dotnet build src
-    xvfb-run -a dotnet test tests/voice_rec.Tests
+    pkill -f "stubs/device.py" || true
+    dotnet build tests/voice_rec.Tests
+    web
+    xvfb-run -a dotnet test --no-build tests/voice_rec.Tests
     ;;
   start)
     dotnet build src
+    pkill -f "stubs/device.py" || true
+    setsid nohup python3 stubs/device.py "$RUN/device.log" >/dev/null 2>&1 &
+    web
     cd "$OUT"
     exec xvfb-run -a mono voice_rec.exe
     ;;
