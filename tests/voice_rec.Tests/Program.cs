@@ -50,6 +50,8 @@ namespace voice_rec.Tests
         public void Set(string name, object value) { Field(name).SetValue(Form, value); }
         public static FieldInfo Field(string name) { return typeof(Form1).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic); }
 
+        public void Ui(Action action) { Form.Invoke(action); }
+
         /// <summary>Calls a member of Form1 on its own thread, as the program's events do.</summary>
         public object Call(string name, params object[] args) { return Form.Invoke(new Func<object>(() => CallOn(Form, name, args))); }
 
