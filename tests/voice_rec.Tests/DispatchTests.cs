@@ -20,7 +20,7 @@ namespace voice_rec.Tests
         {
             using (DeviceListener device = new DeviceListener())
             {
-                string since = p.One("select NOW()");
+                int labels = int.Parse(p.One("select count(*) from bzq_hurrytimelabel where kfname='101'"));
                 string id = p.Queue("信息:你好");
                 Assert.Equal("已发/成功", p.Finished(id));
                 byte[] frame = device.Wait(0x11).Single();
@@ -28,7 +28,7 @@ namespace voice_rec.Tests
                 Assert.Equal(Encoding.GetEncoding("GBK").GetBytes("你好"), frame.Skip(8).Take(4));
                 Assert.Equal(Sum(frame, 15), frame[15]);
                 Assert.Equal(0x2a, frame[16]);
-                Assert.True(ProgramFixture.Until(() => p.One("select count(*) from bzq_hurrytimelabel where kfname='101' and timelabel>='" + since + "'") == "1", 5));
+                Assert.True(ProgramFixture.Until(() => p.One("select count(*) from bzq_hurrytimelabel where kfname='101'") == (labels + 1).ToString(), 5));
             }
         }
 
