@@ -20,7 +20,7 @@ install() {
   command -v sox >/dev/null || need+=(sox)
   command -v cc >/dev/null || need+=(gcc)
   command -v openssl >/dev/null || need+=(openssl)
-  command -v localedef >/dev/null || need+=(locales)
+  [ -e /usr/share/i18n/locales/zh_CN ] || need+=(locales)
   if [ ${#need[@]} -gt 0 ]; then
     $sudo apt-get update -q
     DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -q "${need[@]}"

@@ -23,6 +23,7 @@ import re
 import ssl
 import subprocess
 import sys
+import tempfile
 import threading
 import urllib.parse
 import xml.etree.ElementTree as ET
@@ -108,7 +109,10 @@ def soap_call(op, args, client_ip):
 
 
 def speak(text):
-    return subprocess.run(["espeak-ng", "-v", "cmn", "--stdout", "--", text], capture_output=True, check=True).stdout
+    # Written to a file, espeak-ng puts the real sizes in the WAV header (on a pipe it cannot).
+    with tempfile.NamedTemporaryFile(suffix=".wav") as wav:
+        subprocess.run(["espeak-ng", "-v", "cmn", "-w", wav.name, "--", text], check=True)
+        return wav.read()
 
 
 class Handler(http.server.BaseHTTPRequestHandler):

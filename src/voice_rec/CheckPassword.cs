@@ -48,12 +48,14 @@ namespace voice_rec
             if (textBox1.Text == "")
             {
                 label1.Text = "请输入密码";
+                textBox1.Focus();
                 return;
             }
             if (textBox1.Text != Form1.form1.g_exitpass)
             {
                 label1.Text = "密码错误";
                 textBox1.Text = "";
+                textBox1.Focus();
                 return;
             }
             this.DialogResult = DialogResult.Yes;

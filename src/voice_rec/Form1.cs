@@ -36,10 +36,10 @@ namespace voice_rec
             {
                 myProcess = myProcesses[i];
 
-                if (myProcess.ProcessName.Contains(xrCode) == false) continue;
-
                 try
                 {
+                    // Under Mono the name is read now, and a process that has exited meanwhile throws.
+                    if (myProcess.ProcessName.Contains(xrCode) == false) continue;
 
                     myProcess.Kill();
                     myProcess.WaitForExit();
