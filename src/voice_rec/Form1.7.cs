@@ -130,7 +130,7 @@ namespace voice_rec
             Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\bzq").Close();
 
             if (basetool.wf_sql_init() == 1) return 0;
-            MessageBox.Show("数据库连接失败，请检查tortaria.ini的DataBase设置:\r\n" + basetool.MastSqlConnect);
+            MessageBox.Show("数据库连接失败，请检查tortaria.ini的DataBase设置");
             return -1;
         }
 

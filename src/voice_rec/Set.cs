@@ -14,7 +14,6 @@ namespace voice_rec
         private DataGridView dataGridView1 = new DataGridView();
         private Button button1 = new Button();
         private Button button2 = new Button();
-        private string[,] settings;
 
         public Set()
         {
@@ -42,23 +41,24 @@ namespace voice_rec
 
         private void Set_Load(object sender, EventArgs e)
         {
-            settings = basetool.wf_sqldo_fh("select setitem,setvalue from BZQ_Set order by setitem", 2);
+            string[,] settings = basetool.wf_sqldo_fh("select setitem,setvalue from BZQ_Set order by setitem", 2);
             for (int i = 0; i < settings.Length / 2; i++)
             {
-                dataGridView1.Rows.Add(settings[i, 0], settings[i, 1]);
+                // The value as loaded stays in the row's Tag, so only changed values are written back.
+                int row = dataGridView1.Rows.Add(settings[i, 0], settings[i, 1]);
+                dataGridView1.Rows[row].Tag = settings[i, 1];
             }
         }
 
         private void button1_Click(object sender, EventArgs e)
         {
             dataGridView1.EndEdit();
-            for (int i = 0; i < settings.Length / 2; i++)
+            foreach (DataGridViewRow row in dataGridView1.Rows)
             {
-                object value = dataGridView1.Rows[i].Cells[1].Value;
-                string setvalue = value == null ? "" : value.ToString();
-                if (setvalue == settings[i, 1]) continue;
+                string setvalue = row.Cells[1].Value == null ? "" : row.Cells[1].Value.ToString();
+                if (setvalue == (string)row.Tag) continue;
                 basetool.wf_sqldo_para("update BZQ_Set set setvalue=@setvalue where setitem=@setitem",
-                    new string[,] { { "@setvalue", setvalue }, { "@setitem", settings[i, 0] } });
+                    new string[,] { { "@setvalue", setvalue }, { "@setitem", row.Cells[0].Value.ToString() } });
             }
             this.DialogResult = DialogResult.Yes;
         }
