@@ -47,11 +47,12 @@ namespace voice_rec.Tests
         {
             File.WriteAllText(Path.Combine(p.WebData, "robot", "shop1.txt"), "服务;101;url加钟,url1\n呼叫;102;url茶水,url2\n");
             p.Db.wf_sqldo("delete from robot_roomstate");
-            p.Db.wf_sqldo("insert into robot_roomstate (roomstate,isnew) values ('101:使用中','Y')");
+            string state = "101:使用中" + DateTime.Now.Ticks;
+            p.Db.wf_sqldo("insert into robot_roomstate (roomstate,isnew) values ('" + state + "','Y')");
             p.Set("g_haverobot", "Y");
             try
             {
-                Assert.True(ProgramFixture.Until(() => WebFile("robot/shop1.txt") == "" && WebFile("roomstate.txt").Contains("shop1\t101:使用中"), 30));
+                Assert.True(ProgramFixture.Until(() => WebFile("robot/shop1.txt") == "" && WebFile("roomstate.txt").Contains("shop1\t" + state), 30));
                 Assert.Equal("N", p.One("select isnew from robot_roomstate"));
             }
             finally
@@ -63,9 +64,10 @@ namespace voice_rec.Tests
         [Fact]
         public void AppNoticeIsPushedAndMarkedTold()
         {
-            p.Db.wf_sqldo("insert into n_message_tell (ygh,title,descc,ms,istell) values ('008','加钟','101房','请到101房','N')");
+            string message = "请到101房" + DateTime.Now.Ticks;
+            p.Db.wf_sqldo("insert into n_message_tell (ygh,title,descc,ms,istell) values ('008','加钟','101房','" + message + "','N')");
             string xh = p.One("select max(xh) from n_message_tell");
-            Assert.True(ProgramFixture.Until(() => WebFile("pushes.txt").Contains("shop1\t008\t加钟\t101房\t请到101房"), 30));
+            Assert.True(ProgramFixture.Until(() => WebFile("pushes.txt").Contains("shop1\t008\t加钟\t101房\t" + message), 30));
             Assert.Equal("Y", p.One("select istell from n_message_tell where xh=" + xh));
             Assert.Equal("Y", p.Get<string>("g_apptell"));
         }

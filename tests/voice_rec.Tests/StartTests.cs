@@ -18,9 +18,12 @@ namespace voice_rec.Tests
         [Fact]
         public void LoadOpensTheDevicesVoicePortAndListsIt()
         {
-            Assert.Throws<SocketException>(() => new TcpListener(IPAddress.Any, 9001).Start());
-            Assert.Equal("9001/空闲/接听", p.One("select concat(port,'/',state,'/',stype) from bzq_voiceport where xh=1"));
-            Assert.Equal("9101/识别", p.One("select concat(port,'/',stype) from bzq_voiceport where xh=2"));
+            // The sample device asks for ports 9001 and 9101; a port still taken gets a free one instead.
+            int[] ports = p.Get<int[]>("port");
+            Assert.Equal(p.One("select concat(frontport,'/',port) from bzq_devicedata where roomno='101'"), ports[0] + "/" + ports[1]);
+            Assert.Throws<SocketException>(() => new TcpListener(IPAddress.Any, ports[0]).Start());
+            Assert.Equal(ports[0] + "/空闲/接听", p.One("select concat(port,'/',state,'/',stype) from bzq_voiceport where xh=1"));
+            Assert.Equal(ports[1] + "/识别", p.One("select concat(port,'/',stype) from bzq_voiceport where xh=2"));
             DataGridView devices = p.Get<DataGridView>("dataGridView3");
             Assert.Equal(2, devices.Rows.Count);
             Assert.Equal("127.0.0.1", devices.Rows[0].Cells[2].Value);

@@ -19,16 +19,17 @@ namespace voice_rec.Tests
 
         private void Talk(params byte[][] blocks)
         {
-            using (TcpClient device = new TcpClient("127.0.0.1", 9001))
+            int port = p.Get<int[]>("port")[0];
+            using (TcpClient device = new TcpClient("127.0.0.1", port))
             {
-                Assert.True(ProgramFixture.Until(() => p.One("select state from bzq_voiceport where port=9001") == "占用", 10));
+                Assert.True(ProgramFixture.Until(() => p.One("select state from bzq_voiceport where port=" + port) == "占用", 10));
                 foreach (byte[] block in blocks)
                 {
                     device.GetStream().Write(block, 0, block.Length);
                     Thread.Sleep(200);
                 }
             }
-            Assert.True(ProgramFixture.Until(() => p.One("select state from bzq_voiceport where port=9001") == "空闲", 10));
+            Assert.True(ProgramFixture.Until(() => p.One("select state from bzq_voiceport where port=" + port) == "空闲", 10));
         }
 
         [Fact]
