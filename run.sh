@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # voice_rec's one command.
 #   ./run.sh test   installs what the machine lacks, starts MariaDB with the schema, builds, passes the tests
-#   ./run.sh start  the same set-up, then the stand-ins of stubs/ and the program under Mono and Xvfb
+#   ./run.sh start  the same set-up, keeping a database already there, then the stand-ins of stubs/,
+#                   a system tray and the program under Mono and Xvfb
 set -euo pipefail
 cd "$(dirname "$0")"
 RUN=/tmp/voice_rec
@@ -20,6 +21,9 @@ install() {
   command -v sox >/dev/null || need+=(sox)
   command -v cc >/dev/null || need+=(gcc)
   command -v openssl >/dev/null || need+=(openssl)
+  command -v trayer >/dev/null || need+=(trayer)
+  # The labels are Chinese: without a font that has their glyphs they are drawn as boxes.
+  fc-list :lang=zh 2>/dev/null | grep -q . || need+=(fonts-wqy-zenhei)
   [ -e /usr/share/i18n/locales/zh_CN ] || need+=(locales)
   if [ ${#need[@]} -gt 0 ]; then
     $sudo apt-get update -q
@@ -41,8 +45,13 @@ database() {
   fi
   mariadb --socket="$SOCK" -uroot -e "CREATE DATABASE IF NOT EXISTS bzq CHARACTER SET utf8mb4;
     CREATE USER IF NOT EXISTS 'bzq'@'127.0.0.1' IDENTIFIED BY 'bzq'; GRANT ALL ON bzq.* TO 'bzq'@'127.0.0.1';"
-  mariadb --socket="$SOCK" -uroot bzq < src/db/schema.sql
-  mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
+  # The tests start from the schema and the sample settings; a start keeps the tables and settings already there.
+  if [ "$1" = test ] || ! mariadb --socket="$SOCK" -uroot bzq -e "select 1 from bzq_set limit 1" >/dev/null 2>&1; then
+    mariadb --socket="$SOCK" -uroot bzq < src/db/schema.sql
+  fi
+  if [ "$1" = test ] || [ -z "$(mariadb --socket="$SOCK" -uroot bzq -N -e "select 1 from bzq_set limit 1")" ]; then
+    mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
+  fi
 }
 
 # The web stand-in (stubs/web.py) answers the code's .example addresses as its HTTP proxy;
@@ -61,7 +70,7 @@ web() {
 }
 
 install
-database
+database "${1:-}"
 export LANG=zh_CN.GBK DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_CLI_UI_LANGUAGE=en
 case "${1:-}" in
   test)
@@ -76,7 +85,8 @@ case "${1:-}" in
     setsid nohup python3 stubs/device.py "$RUN/device.log" >/dev/null 2>&1 &
     web
     cd "$OUT"
-    exec xvfb-run -a mono voice_rec.exe
+    # The tray comes up on the display before the program, so that its icon docks there.
+    exec xvfb-run -a sh -c 'trayer --edge bottom --align right --widthtype request --height 32 & sleep 1; exec mono voice_rec.exe'
     ;;
   *) echo "usage: $0 test|start" >&2; exit 2 ;;
 esac

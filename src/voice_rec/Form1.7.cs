@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -102,6 +103,17 @@ namespace voice_rec
             foreach (Process p in Process.GetProcessesByName("voice_rec"))
             {
                 if (p.Id != current.Id) return 1;
+            }
+            // Under Mono another copy is named after the runtime (mono, mono-sgen); its command line names the program.
+            foreach (Process p in Process.GetProcesses())
+            {
+                try
+                {
+                    if (p.Id != current.Id && p.ProcessName.StartsWith("mono")
+                        && File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == "voice_rec.exe")) return 1;
+                }
+                catch (InvalidOperationException) { }
+                catch (IOException) { }
             }
             return 0;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -52,6 +53,22 @@ namespace voice_rec.Tests
                 p.Ui(() => p.Get<System.Windows.Forms.Timer>("hurry_timer").Enabled = true);
             }
             Assert.Equal(-1, result);
+        }
+
+        [Fact]
+        public void CheckReopenFindsACopyRunningInAnotherProcess()
+        {
+            Assert.Equal(0, p.Call("CheckReopen"));
+            Process copy = Process.Start(new ProcessStartInfo("mono", "voice_rec.exe") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false });
+            try
+            {
+                Assert.True(ProgramFixture.Until(() => (int)p.Call("CheckReopen") == 1, 10));
+            }
+            finally
+            {
+                copy.Kill();
+                copy.WaitForExit();
+            }
         }
 
         [Fact]
