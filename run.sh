@@ -46,12 +46,11 @@ database() {
   mariadb --socket="$SOCK" -uroot -e "CREATE DATABASE IF NOT EXISTS bzq CHARACTER SET utf8mb4;
     CREATE USER IF NOT EXISTS 'bzq'@'127.0.0.1' IDENTIFIED BY 'bzq'; GRANT ALL ON bzq.* TO 'bzq'@'127.0.0.1';"
   # The tests start from the schema and the sample settings; a start keeps the tables and settings already there.
-  if [ "$1" = test ] || ! mariadb --socket="$SOCK" -uroot bzq -e "select 1 from bzq_set limit 1" >/dev/null 2>&1; then
-    mariadb --socket="$SOCK" -uroot bzq < src/db/schema.sql
-  fi
-  if [ "$1" = test ] || [ -z "$(mariadb --socket="$SOCK" -uroot bzq -N -e "select 1 from bzq_set limit 1")" ]; then
-    mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
-  fi
+  # settings: empty when bzq_set is missing (or for the tests), else the count of its rows.
+  local settings=
+  [ "$1" = test ] || settings=$(mariadb --socket="$SOCK" -uroot bzq -N -e "select count(*) from bzq_set" 2>/dev/null) || true
+  [ -n "$settings" ] || mariadb --socket="$SOCK" -uroot bzq < src/db/schema.sql
+  [ "${settings:-0}" != 0 ] || mariadb --socket="$SOCK" -uroot bzq < src/db/settings.sql
 }
 
 # The web stand-in (stubs/web.py) answers the code's .example addresses as its HTTP proxy;
