@@ -77,6 +77,8 @@ case "${1:-}" in
     dotnet build tests/voice_rec.Tests
     web
     xvfb-run -a dotnet test --no-build tests/voice_rec.Tests
+    # What the tests changed (ports moved, rows queued) goes: the next start finds the samples.
+    database test
     ;;
   start)
     dotnet build src

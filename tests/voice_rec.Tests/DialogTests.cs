@@ -29,8 +29,7 @@ namespace voice_rec.Tests
             Thread ui = new Thread(() =>
             {
                 program = new Form1();
-                IntPtr handle = program.Handle;
-                Application.Run();
+                Application.Run(program);
             }) { IsBackground = true };
             ui.Start();
             Assert.True(ProgramFixture.Until(() => program != null && program.IsHandleCreated, 10));
@@ -47,6 +46,8 @@ namespace voice_rec.Tests
             Assert.False(program.IsDisposed);
             Type(dialog, "8888");
             Assert.True(ProgramFixture.Until(() => program.IsDisposed, 10));
+            // As in Program.Main, the message loop ends with the form: a loop left running crashed Mono in XFilterEvent.
+            Assert.True(ui.Join(10000));
         }
 
         [Fact]

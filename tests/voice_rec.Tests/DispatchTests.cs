@@ -20,6 +20,8 @@ namespace voice_rec.Tests
         {
             using (DeviceListener device = new DeviceListener())
             {
+                // An earlier test's send thread may still be adding its label after its row was marked sent.
+                ProgramFixture.Until(() => p.Get<int>("threadnum") == 0, 10);
                 int labels = int.Parse(p.One("select count(*) from bzq_hurrytimelabel where kfname='101'"));
                 string id = p.Queue("信息:你好");
                 Assert.Equal("已发/成功", p.Finished(id));
