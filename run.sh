@@ -64,7 +64,7 @@ web() {
       -addext subjectAltName=DNS:files.example -keyout "$RUN/files.key" -out "$RUN/files.crt" 2>/dev/null
   fi
   cert-sync --quiet --user "$RUN/files.crt"
-  setsid nohup python3 stubs/web.py "$RUN/web" 8888 "$RUN/files.crt" "$RUN/files.key" >"$RUN/web.log" 2>&1 &
+  PYTHONUTF8=1 setsid nohup python3 stubs/web.py "$RUN/web" 8888 "$RUN/files.crt" "$RUN/files.key" >"$RUN/web.log" 2>&1 &
   export http_proxy=http://127.0.0.1:8888 no_proxy=localhost,127.0.0.1 VOICE_REC_WEB="$RUN/web"
 }
 

@@ -1,9 +1,6 @@
 -- voice_rec's database for MySQL / MariaDB: every table and column that the program's SQL uses.
 -- The server runs with lower_case_table_names=1 (the code writes BZQ_Set and bzq_set).
 SET NAMES utf8mb4;
-DROP FUNCTION IF EXISTS getdate;
--- The program's SQL calls getdate() on MySQL too.
-CREATE FUNCTION getdate() RETURNS DATETIME NOT DETERMINISTIC RETURN NOW();
 
 DROP TABLE IF EXISTS bzq_set, bzq_devicedata, bzq_voiceport, bzq_send, bzq_send_data, bzq_hurrytimelabel,
   bzq_log, bzq_voicemessage, air_control_lib, n_bzq_telltomanager, n_message_tell, n_sysset, r_procewatch,

@@ -55,8 +55,8 @@ namespace voice_rec
         {
             Microsoft.Win32.RegistryKey local = Microsoft.Win32.Registry.CurrentUser;
             Microsoft.Win32.RegistryKey info = null;
-            info = local.OpenSubKey("Software\\Microsoft\\bzq", true);
-            // Falls back to d:\dosql.txt when the registry value is absent.
+            // The key is made on the first run; d:\dosql.txt is used when the registry value is absent.
+            info = local.CreateSubKey("Software\\Microsoft\\bzq");
             g_dosql = info.GetValue("异常日志".ToString(), "d:\\dosql.txt").ToString();
             info.Close();
             local.Close();
@@ -122,8 +122,7 @@ namespace voice_rec
         /// </summary>
         public string[,] wf_sqldo_fh(string sqldo, int colnum)
         {
-            // Rows are staged in a fixed 5000-row buffer. A 5001st row makes the indexer throw,
-            // and the catch then returns an empty table.
+            // Rows are staged in a 5000-row buffer that doubles whenever it is full.
             string[,] x = new string[5000, colnum];
 
             int i = 0;
@@ -140,6 +139,7 @@ namespace voice_rec
 
                         while (mySqlDataReader.Read())
                         {
+                            if (i == x.GetLength(0)) { string[,] y = new string[i * 2, colnum]; Array.Copy(x, y, x.Length); x = y; }
                             for (int j = 0; j < colnum; j++)
                             {
                                 x[i, j] = mySqlDataReader[j].ToString();
@@ -173,6 +173,7 @@ namespace voice_rec
 
                         while (mySqlDataReader.Read())
                         {
+                            if (i == x.GetLength(0)) { string[,] y = new string[i * 2, colnum]; Array.Copy(x, y, x.Length); x = y; }
                             for (int j = 0; j < colnum; j++)
                             {
                                 x[i, j] = mySqlDataReader[j].ToString();
@@ -436,9 +437,8 @@ namespace voice_rec
                 string exm = ex.ToString();
                 wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + exm);
 
-                // On failure the exception text is returned as if it were a result, so callers
-                // cannot distinguish it from a value without inspecting it.
-                return ex.ToString();
+                // On failure the result is "", the same as for no row.
+                return "";
             }
         }
     }

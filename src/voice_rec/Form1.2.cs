@@ -93,11 +93,12 @@ namespace voice_rec
                             urlvalue="";
                         }
 
-                        // Quotes are doubled by hand here, in SQL Server style, and the call uses
-                        // exec, whatever database type is configured.
+                        // SQL Server runs the procedure with exec, quotes doubled by hand; MySQL
+                        // calls it with parameters.
                         ssql = "exec p_robot_messagedo '"+ alltype[1].Replace("'", "''") + "','" +urlname.Replace("'", "''") + "','" + alltype[0].Replace("'", "''") +
                             "','" +urlvalue.Replace("'", "''") + "'";
-                       basetool.wf_sqldo(ssql);
+                       if (this.g_databasetype == "SQL SERVER") basetool.wf_sqldo(ssql);
+                       else basetool.wf_sqldo_para("call p_robot_messagedo(@room,@name,@type,@value)", new string[,] { { "@room", alltype[1] }, { "@name", urlname }, { "@type", alltype[0] }, { "@value", urlvalue } });
                     } 
                     catch
                     {
@@ -114,10 +115,8 @@ namespace voice_rec
                     if (tempshuju.Length>0) 
                     {
                         robot_roomstate=tempshuju[0,0];
-                        // The update has no where clause, so every row is marked sent, not just
-                        // the one row that was read.
-                        ssql = "update robot_roomstate set isnew='N',tocloudtime=" + this.getdate;
-                        basetool.wf_sqldo(ssql);
+                        // Only the row that was read is marked sent; the next tick takes the next one.
+                        basetool.wf_sqldo_para("update robot_roomstate set isnew='N',tocloudtime=" + this.getdate + " where isnew='Y' and roomstate=@roomstate", new string[,] { { "@roomstate", robot_roomstate } });
 
                         url = "http://webservice.cloud.example/service.asmx?WSDL";
                         strName = "Robot_roomstate";
@@ -332,16 +331,13 @@ namespace voice_rec
                         }
                         finally
                         {
-                            // After wf_sql_init, this spins without sleeping until the connection
-                            // reports Open, so the tick does not continue until the database is
-                            // back.
+                            // When wf_sql_init cannot open the connection, the tick ends here and
+                            // the next tick tries again, so nothing else runs until the database
+                            // is back.
                             livetime = 0;
                             this.basetool.wf_sql_init();
-                            do
-                            {
-                            }
-                            while (this.basetool.con.State != ConnectionState.Open);
                         }
+                        if (this.basetool.con.State != ConnectionState.Open) return;
                     }
                 }
                 else
@@ -364,11 +360,8 @@ namespace voice_rec
                         {
                             livetime = 0;
                             this.basetool.wf_sql_init();
-                            do
-                            {
-                            }
-                            while (this.basetool.con_mysql.State != ConnectionState.Open);
                         }
+                        if (this.basetool.con_mysql.State != ConnectionState.Open) return;
                     }
                  }
 
@@ -548,9 +541,8 @@ namespace voice_rec
                      {
 
                          // The row is marked told before the push. A failed push is only reported
-                         // in textBox4 and is not retried, and telltime uses getdate() whatever
-                         // the database type.
-                         ssql = "update n_message_tell set istell='Y' ,telltime=getdate() where ygh='" + wf_sqlstr(tempshuju[i, 0]) + "' and xh= " + tempshuju[i, 2];
+                         // in textBox4 and is not retried.
+                         ssql = "update n_message_tell set istell='Y' ,telltime=" + this.getdate + " where ygh='" + wf_sqlstr(tempshuju[i, 0]) + "' and xh= " + tempshuju[i, 2];
                          basetool.wf_sqldo(ssql);
 
                          try
@@ -566,9 +558,8 @@ namespace voice_rec
                              try 
                              {
                                  getvalue = (wsp.ExecuteQuery(strName, arg))as string;
-                                 // Success requires "成功推送" after the first character. A reply that
-                                 // starts with it still counts as a failure.
-                                 if (getvalue.IndexOf("成功推送") > 0)
+                                 // Success is a reply that holds "成功推送".
+                                 if (getvalue.IndexOf("成功推送") >= 0)
                                  {
                                  }
                                  else
@@ -731,10 +722,8 @@ namespace voice_rec
                      sendmessage = tempshuju[i2, 2];
                      senddate = tempshuju[i2, 3];
                      chkip = tempshuju[i2, 5];
-                     // The elapsed seconds are always taken from the first row, so every delayed
-                     // row below is pushed back by the age of the oldest pending message, not by
-                     // its own age.
-                     seconddate = int.Parse(tempshuju[0, 6]);
+                     // The row's own age in seconds, by which a delayed row is pushed back below.
+                     seconddate = int.Parse(tempshuju[i2, 6]);
                      i = i + 1;
 
                      try
@@ -769,7 +758,7 @@ namespace voice_rec
 
                                  for (int i3 = 0; i3 < 4; i3++)
                                  {
-                                     if (int.Parse(tempxx[i3]) < 0)
+                                     if (int.Parse(tempxx[i3]) < 0 || int.Parse(tempxx[i3]) > 255)
                                      {
                                          isok = "N";
                                          strdesc = "无效IP";
@@ -914,8 +903,7 @@ namespace voice_rec
 
                                          Thread erthre = new Thread(new ParameterizedThreadStart(wf_sendcommand_hurry)); 
                                          // The worker receives all its fields in one '&'-joined
-                                         // string. A room number or message that itself contains
-                                         // '&' will shift the fields.
+                                         // string; the message comes last and may hold '&'.
                                          erthre.Start(id1 + "&" + roomno + "&" + senddate + "&" + descc + "&"+ chkip+ "&" + sendmessage);
                                          System.Threading.Thread.Sleep(100);
                                          threadqty = threadqty + 1;

@@ -251,7 +251,7 @@ namespace voice_rec {
                 string s = "{ \"filename\":\""+ filename + "\",\"data\":\"";
                 byte[] a = Encoding.UTF8.GetBytes(s);
                 FileStream fs = new FileStream("c:\\robot_wavlib\\"+filename, FileMode.Open); //可读写的流  
-                byte[] buffer = new byte[1024 * 80];
+                byte[] buffer = new byte[fs.Length];
                 int b = fs.Read(buffer, 0, buffer.Length); //读出字节流  
                 fs.Close();
                 byte[] st = new byte[b];

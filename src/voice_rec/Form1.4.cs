@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using System.IO;
+using System.Threading;
 using RestSharp;
 using System.Net.NetworkInformation;
 using MySql.Data.MySqlClient;
@@ -33,7 +34,7 @@ namespace voice_rec
             byte[] sendvalue = new byte[4096];
             byte[] chararr = new byte[40];
             string[] parmlist = { "&", "&", "&", "&", "&", "&" };
-            parmlist = ss.ToString().Split(parmlist, StringSplitOptions.None);
+            parmlist = ss.ToString().Split(parmlist, 6, StringSplitOptions.None);
             string pk_settaskwav = parmlist[0];
             string roomno = parmlist[1];
             string roomip = parmlist[2];
@@ -43,8 +44,8 @@ namespace voice_rec
             DateTime nowtime = wf_gettimelabel(kfip, roomno);
             if (voicedata.IndexOf("机器人语音库:") == 0 && g_haverobot == "Y")
             {
-                string jsondata = @"{ ""custno"":""" + g_cloudno + @""",""wavlib"": """+ voicedata.Substring(7) + @""" }";
-                MessageBox.Show("", jsondata);
+                string jsondata = JsonConvert.SerializeObject(new { custno = g_cloudno, wavlib = voicedata.Substring(7) });
+                writelog(jsondata);
 
                 string body = @"http://robot.example/Robot_wavlib.aspx";
 
@@ -70,6 +71,8 @@ namespace voice_rec
                 StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                 // 读取返回的数据
                 string str = reader.ReadToEnd();
+                reader.Close();
+                response.Close();
                 basetool.wf_sqldo("update bzq_send set sendstate='已发',senddesc='成功',sendtime=" + getdate + " where id='" + MySqlHelper.EscapeString(pk_settaskwav) + "'");
                 string[] stemp = str.Split(',');
                 a = 0;
@@ -89,7 +92,7 @@ namespace voice_rec
             else
             {
 
-                threadnum++;
+                Interlocked.Increment(ref threadnum);
                 if (voicedata.IndexOf("信息:") != 0 && voicedata.IndexOf("空调:") != 0)
                 {
                     if (!(voicedata.IndexOf("文件:") == 0 && BZQ_TYPE == "BZQ_11"))
@@ -104,35 +107,35 @@ namespace voice_rec
                     if (voicedata.IndexOf("声电:") == 0)
                     {
                         wf_sendroomcontrol_voice(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata);
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
                     if (voicedata.IndexOf("TTS:") == 0)
                     {
                         wf_sendroomcontrol_tts(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata);
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
                     if (voicedata.IndexOf("房控:") == 0)
                     {
                         wf_sendroomcontrol_switch(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata);
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
                     if (voicedata.IndexOf("语音库:") == 0)
                     {
                         wf_getwavlib(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata.Substring(4), "Y");
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
                     if (voicedata.IndexOf("语音:") == 0)
                     {
                         wf_getwavlib(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata.Substring(3), "N");
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
@@ -148,7 +151,7 @@ namespace voice_rec
                             wf_sendfile_MINI(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata);
                             wf_unsetkfsend(roomno, kfip);
                         }
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         return;
                     }
                     if (voicedata.IndexOf("技师通知:") == 0)
@@ -174,7 +177,7 @@ namespace voice_rec
                     if (voicedata.IndexOf("空调:") == 0)
                     {
                         wf_send_aircontrol(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata.Substring(3));
-                        threadnum--;
+                        Interlocked.Decrement(ref threadnum);
                         wf_setkfsend(roomno, kfip);
                         return;
                     }
@@ -358,7 +361,7 @@ namespace voice_rec
                         {
                             voicedata = "语音:欢迎光临";
                             wf_getwavlib(pk_settaskwav, roomno, roomip, kfcode, kfip, voicedata.Substring(3), "N");
-                            threadnum--;
+                            Interlocked.Decrement(ref threadnum);
                             wf_setkfsend(roomno, kfip);
                             return;
                         }
@@ -914,7 +917,7 @@ namespace voice_rec
                     }
                     basetool.wf_sqldo(strsha);
                     wf_setkfsend(roomno, kfip);
-                    threadnum--;
+                    Interlocked.Decrement(ref threadnum);
 
                 }
                 else
@@ -946,7 +949,7 @@ namespace voice_rec
                         basetool.wf_sqldo(strsha1);
                         wf_setkfsend(roomno, kfip);
                     }
-                    threadnum--;
+                    Interlocked.Decrement(ref threadnum);
                 }
             }
         }

@@ -54,7 +54,7 @@ namespace voice_rec
             bool resend;
 
             //计数
-            threadnum++;
+            Interlocked.Increment(ref threadnum);
             roomno = ss.ToString();
 
 
@@ -180,7 +180,7 @@ namespace voice_rec
                         }
                         for (iii = 0; iii < 4; iii++)
                         {
-                            if (int.Parse(sips[iii]) < 0)
+                            if (int.Parse(sips[iii]) < 0 || int.Parse(sips[iii]) > 255)
                             {
                                 lchsend = "N";
                                 msiderr = "无效IP";
@@ -221,6 +221,9 @@ namespace voice_rec
                     wf_setkfsend(roomno, ip);
 
                     #region //正式发送
+                    // Read errors and empty replies count together for the record: the third one
+                    // ends it.
+                    nowretryi = 0;
                     do
                     {
                         resend = false;
@@ -289,7 +292,6 @@ namespace voice_rec
                                 server.Send(senddata, 0, (int)j + 11, SocketFlags.None);  //发送信息
                                 Thread.Sleep(10);
                                 bool needrop = true;
-                                nowretryi = 0;
                                 try
                                 {
                                     int len = server.Receive(recvdata);
@@ -312,8 +314,9 @@ namespace voice_rec
                                             {
                                                 server.Close();
                                                 // Leaving the chunk loop with resend set restarts
-                                                // the whole record from the first chunk. nowpos is
-                                                // not reset here.
+                                                // the whole record from the first chunk, at its
+                                                // first address.
+                                                nowpos = nowpos - nowlen / onenettolen;
                                                 resend = true;
                                                 break;
                                             }
@@ -327,6 +330,9 @@ namespace voice_rec
                                         Thread.Sleep(100);
                                         nowretryi++;
                                         writelog("设备" + devno + "读取数据：" + len.ToString());
+                                        // The chunk was not acknowledged, so it goes out again.
+                                        nowpos--;
+                                        nowlen = nowlen - onenettolen;
                                     }
                                 }
                                 catch (SocketException ex1)
@@ -395,7 +401,7 @@ namespace voice_rec
 
                                 basetool.wf_sqldo (sql);
                                 wf_unsetkfsend(roomno, ip);
-                                threadnum--;
+                                Interlocked.Decrement(ref threadnum);
                                 return;
                             }
                             catch
@@ -474,7 +480,7 @@ namespace voice_rec
             }
 
             wf_unsetkfsend(roomno, ip);
-            threadnum--;
+            Interlocked.Decrement(ref threadnum);
         }
 
         //tts语音文本发送房间控制
@@ -627,9 +633,9 @@ namespace voice_rec
                 // 2:\WAVLIB. Otherwise it is only played.
                 wf_sendfile(id, roomno, dotime, devno, ip, "文件:" + recfilepath + "\\WAVLIB\\" + voiceinfo + ".wav" + " 2:\\WAVLIB\\" + voiceinfo + ".wav");
             }else wf_sendwav(wavfileroute, ip);
-            //写日志
+            //写日志 (wf_sendfile writes its own result)
             sql = "update bzq_send set sendstate='已发',senddesc='成功',sendtime=" + getdate + " where id=" + id;
-            basetool.wf_sqldo (sql);
+            if (needcreatelib != "Y") basetool.wf_sqldo (sql);
             wf_setkfsend(roomno, ip);
             return 0;
         }
@@ -1041,6 +1047,8 @@ namespace voice_rec
                                     client.Disconnect(false);
                                     needrop = false;
                                 }
+                                // Any other reply counts as a failed try.
+                                else thisretry++;
                             }
                             else
                             {
@@ -1094,9 +1102,9 @@ namespace voice_rec
                 //关闭socket
                 client.Disconnect(false);
                 client.Close();
-                if (thisretry >= 10)
+                if (thisretry >= 3)
                 {
-                    writelog("超过10次重试");
+                    writelog("超过3次重试");
                     return -1;
                 }
             }

@@ -89,7 +89,7 @@ namespace voice_rec
 
             if (0 != errorCode[0])
             {
-                textBox4.Text = "音频数据获取错误, 错误代码:" + ret + "\r\n" + textBox4.Text;
+                textBox4.Text = "音频数据获取错误, 错误代码:" + errorCode[0] + "\r\n" + textBox4.Text;
                 QTTSSessionEnd(session_id_str, "AudioGetError");
                 return 1;
             }
@@ -129,6 +129,8 @@ namespace voice_rec
             // This is the trimmed byte count, both end samples included. For begin 100 and end 200
             // it gives 102 bytes, which is 51 samples.
             Int32 out_len = copy_pos_end + 2 - copy_pos_begin;
+            // Audio that is silence throughout keeps no samples.
+            if (out_len < 0) out_len = 0;
 
             // The file was deleted above, so Append mode writes a new file from the start.
             FileStream fs = new FileStream(des_path, FileMode.Append, FileAccess.Write);
@@ -275,7 +277,7 @@ namespace voice_rec
 
             if (0 != errorCode[0])
             {
-                textBox4.Text = "音频数据获取错误, 错误代码:" + ret + "\r\n" + textBox4.Text;
+                textBox4.Text = "音频数据获取错误, 错误代码:" + errorCode[0] + "\r\n" + textBox4.Text;
                 QTTSSessionEnd(session_id_str, "AudioGetError");
                 return 1;
             }
@@ -408,13 +410,19 @@ namespace voice_rec
             string realUrl = "https://files.example/wavlib/12121.pgm";
             string targetPath = @"D:\1212.pgm";
 
-            using (WebClient client = new WebClient())
+            try
             {
-                // DownloadFile overwrites the target file if it already exists, and throws on
-                // failure because there is no catch here.
-                client.DownloadFile(realUrl, targetPath);
+                using (WebClient client = new WebClient())
+                {
+                    // DownloadFile overwrites the target file if it already exists.
+                    client.DownloadFile(realUrl, targetPath);
+                }
+                MessageBox.Show("文件保存在" + targetPath);
             }
-            MessageBox.Show("文件保存在" + targetPath);
+            catch (Exception ex)
+            {
+                MessageBox.Show("文件下载失败:" + ex.Message);
+            }
         }
 
         private void button7_Click(object sender, EventArgs e)
@@ -439,9 +447,7 @@ namespace voice_rec
                 string Head = "{ \"filename\":\"" + Path.GetFileName(GetFileName.FileName) + "\",\"data\":\"";
                 byte[] bHead = Encoding.UTF8.GetBytes(Head);
                 FileStream fRead = new FileStream(GetFileName.FileName, FileMode.Open);
-                byte[] bReader = new byte[8192000];
-                // A single Read keeps at most 8192000 bytes, so the file is cut off beyond that
-                // size.
+                byte[] bReader = new byte[fRead.Length];
                 int i = fRead.Read(bReader, 0, bReader.Length);
                 fRead.Close();
                 byte[] b_send = new byte[i];
@@ -472,9 +478,9 @@ namespace voice_rec
             catch (Exception ex)
             {
 
-                // Failures are written only to the console. The user sees no message, and the
-                // success box appears only if every step succeeded.
+                // The success box appears only if every step succeeded; a failure is shown too.
                 Console.Write("Error: "+ex.ToString()+"\r\n");
+                MessageBox.Show("文件上传失败:" + ex.Message);
             }
 
         }

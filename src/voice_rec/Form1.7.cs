@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace voice_rec
 {
@@ -138,7 +137,6 @@ namespace voice_rec
             g_pcname = Environment.MachineName;
             nowprogramname = Process.GetCurrentProcess().ProcessName.ToLower();
             nowver = Application.ProductVersion;
-            Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\bzq").Close();
 
             if (basetool.wf_sql_init() == 1) return 0;
             MessageBox.Show("数据库连接失败，请检查tortaria.ini的DataBase设置");

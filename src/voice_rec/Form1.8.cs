@@ -41,17 +41,21 @@ namespace voice_rec
             }
             client.Close();
 
-            if (porttype[slot] == "接听" && File.Exists(filename[slot]))
+            // The grids and the file list are changed on the form's own thread.
+            Invoke((MethodInvoker)delegate
             {
-                string room = dataGridView3.Rows[rowxh[slot]].Cells[4].Value.ToString();
-                File.Move(filename[slot], Path.Combine(recfilepath, room + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".pcm"));
-                wf_getfilelist(comboBox1.Text);
-            }
+                if (porttype[slot] == "接听" && File.Exists(filename[slot]))
+                {
+                    string room = dataGridView3.Rows[rowxh[slot]].Cells[4].Value.ToString();
+                    File.Move(filename[slot], Path.Combine(recfilepath, room + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".pcm"));
+                    wf_getfilelist(comboBox1.Text);
+                }
 
-            dataGridView2.Rows[slot].Cells[2].Value = "等待中...";
-            dataGridView2.Rows[slot].Cells[2].Style.ForeColor = Color.Black;
-            dataGridView3.Rows[rowxh[slot]].Cells[3].Value = "等待中...";
-            dataGridView3.Rows[rowxh[slot]].Cells[3].Style.ForeColor = Color.Black;
+                dataGridView2.Rows[slot].Cells[2].Value = "等待中...";
+                dataGridView2.Rows[slot].Cells[2].Style.ForeColor = Color.Black;
+                dataGridView3.Rows[rowxh[slot]].Cells[3].Value = "等待中...";
+                dataGridView3.Rows[rowxh[slot]].Cells[3].Style.ForeColor = Color.Black;
+            });
             basetool.wf_sqldo_para("update bzq_voiceport set state='空闲' where port=@port", new string[,] { { "@port", port[slot].ToString() } });
         }
         #endregion

@@ -131,7 +131,7 @@ namespace voice_rec
             RegistryKey key;
             try
             {
-                key = Curkey.OpenSubKey(@"Software\Microsoft\bzq", true);
+                key = Curkey.CreateSubKey(@"Software\Microsoft\bzq");
             }
             catch
             {
@@ -203,9 +203,6 @@ namespace voice_rec
                         // stops the whole reset, so these numeric settings must be stored as plain
                         // integers.
                         errornum = int.Parse(ss[i, 1]);
-                        // key is null when the registry subkey does not exist, because OpenSubKey
-                        // returns null rather than throwing, so these SetValue calls need
-                        // Software\Microsoft\bzq to exist already.
                         key.SetValue("报警次数", errornum.ToString());
                         break;
                     case "报警播放语音序号":
@@ -533,10 +530,10 @@ namespace voice_rec
                         }
                         catch (Exception er)
                         {
-                            // Unlike the voice pass, a failed recognition bind still starts a
-                            // listener and records the port, using the disposed socket.
+                            // As in the voice pass, a slot whose bind fails is skipped.
                             mySocket[j1].Dispose();
                             mySocket[j1].Close();
+                            continue;
                         }
                         myThread[j1] = new Thread(new ParameterizedThreadStart(ListenClientConnect));
                         myThread[j1].Start(j1);
@@ -610,8 +607,8 @@ namespace voice_rec
             }
             nowpcrecname = recfilepath + "\\pcrec.pcm";
 
-            // Turns off the cross-thread check, because the listener threads update the grids and
-            // the text box directly.
+            // Turns off the cross-thread check, because the send threads update the text box
+            // directly.
             Control.CheckForIllegalCrossThreadCalls = false;
 
             for (int i = 0; i < voiceportnum + distinguishportnum; i++)
@@ -756,7 +753,10 @@ namespace voice_rec
 
                 getip = remoiteEP.Address.ToString();
                 // Count - 1 leaves out the grid's blank new-entry row. A client IP that is not in
-                // the grid leaves getroom empty and rowxh unchanged.
+                // the grid leaves getroom empty and rowxh unchanged. The grids are changed on the
+                // form's own thread, one listener at a time.
+                Invoke((MethodInvoker)delegate
+                {
                 for (int j = 0; j < dataGridView3.Rows.Count - 1; j++)
                 {
                     if (dataGridView3.Rows[j].Cells[2].Value.ToString() == getip)
@@ -773,6 +773,7 @@ namespace voice_rec
                 dataGridView2.Rows[j22].Cells[2].Value = "接收中...";
                 dataGridView2.Rows[j22].Cells[2].Style.ForeColor = Color.Red;
                 dataGridView2.Refresh();
+                });
                 try
                 {
                     string ssql;
@@ -789,7 +790,7 @@ namespace voice_rec
 
                 Thread receiveThread = new Thread(new ParameterizedThreadStart(ReceiveMessage));
                 receiveThread.Start(connSocket);
-                talkcount++;
+                Interlocked.Increment(ref talkcount);
             }
         }
         #endregion
@@ -834,21 +835,20 @@ namespace voice_rec
                 // Skips the count and its one-character measure word.
                 str = str.Substring(2);
                 operate = "N";
-                // Substring throws when fewer characters remain than are compared, so short
-                // fragments raise an exception instead of being skipped.
-                if (str.Substring(0, 2) == "技师")
+                // A fragment too short for a staff word is skipped below.
+                if (str.Length >= 2 && str.Substring(0, 2) == "技师")
                 {
                     str = str.Substring(2);
                     shopname = shopname + "技师";
                     operate = "Y";
                 }
-                else if (str.Substring(0, 3) == "男技师")
+                else if (str.Length >= 3 && str.Substring(0, 3) == "男技师")
                 {
                     str = str.Substring(3);
                     shopname = shopname + "男技师";
                     operate = "Y";
                 }
-                else if (str.Substring(0, 3) == "女技师")
+                else if (str.Length >= 3 && str.Substring(0, 3) == "女技师")
                 {
                     str = str.Substring(3);
                     shopname = shopname + "女技师";
@@ -863,7 +863,7 @@ namespace voice_rec
                     }
                     if (str.Substring(0, 1) == "做")
                         str = str.Substring(1);
-                    if (str.IndexOf("项目") == str.Length - 2)
+                    if (str.Length >= 2 && str.IndexOf("项目") == str.Length - 2)
                     {
                         str = str.Substring(0, str.Length - 2);
                     }
@@ -966,7 +966,7 @@ namespace voice_rec
                     res = res + shopname + "%";
                     continue;
                 }
-                if (str.Substring(0, 2) == "技师")
+                if (str.Length >= 2 && str.Substring(0, 2) == "技师")
                     str = str.Substring(2);
                 if (str == "")
                 {

@@ -49,11 +49,41 @@ namespace voice_rec.Tests
             p.Db.wf_sqldo("delete from robot_roomstate");
             string state = "101:使用中" + DateTime.Now.Ticks;
             p.Db.wf_sqldo("insert into robot_roomstate (roomstate,isnew) values ('" + state + "','Y')");
+            // The shop's procedure takes each message; this one keeps what it was given.
+            p.Db.wf_sqldo("delete from bzq_log");
+            p.Db.wf_sqldo("drop procedure if exists p_robot_messagedo");
+            p.Db.wf_sqldo("create procedure p_robot_messagedo(IN room VARCHAR(50), IN name VARCHAR(50), IN kind VARCHAR(50), IN value VARCHAR(50)) insert into bzq_log (descc,dotime) values (concat(kind,'/',room,'/',name,'/',value),NOW())");
             p.Set("g_haverobot", "Y");
             try
             {
                 Assert.True(ProgramFixture.Until(() => WebFile("robot/shop1.txt") == "" && WebFile("roomstate.txt").Contains("shop1\t" + state), 30));
                 Assert.Equal("N", p.One("select isnew from robot_roomstate"));
+                Assert.Equal("2", p.One("select count(*) from bzq_log where descc in ('服务/101/加钟/1','呼叫/102/茶水/2')"));
+            }
+            finally
+            {
+                p.Set("g_haverobot", "N");
+                p.Db.wf_sqldo("drop procedure p_robot_messagedo");
+            }
+        }
+
+        [Fact]
+        public void RobotVoiceLibraryIsSpokenAndUploadedWhole()
+        {
+            string[] names = { "欢迎光临", "请稍等" };
+            foreach (string name in names) File.Delete(Path.Combine(p.WebData, "wavlib", name + ".wav"));
+            p.Set("g_haverobot", "Y");
+            try
+            {
+                string id = p.Queue("机器人语音库:欢迎");
+                Assert.Equal("已发/成功", p.Finished(id));
+                foreach (string name in names)
+                {
+                    string uploaded = Path.Combine(p.WebData, "wavlib", name + ".wav");
+                    Assert.True(ProgramFixture.Until(() => File.Exists(uploaded), 60));
+                    Assert.Equal(File.ReadAllBytes("c:\\robot_wavlib\\" + name + ".wav"), File.ReadAllBytes(uploaded));
+                }
+                Assert.True(new FileInfo("c:\\robot_wavlib\\欢迎光临.wav").Length > 80 * 1024);
             }
             finally
             {

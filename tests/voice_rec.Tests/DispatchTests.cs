@@ -1,7 +1,9 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace voice_rec.Tests
@@ -14,6 +16,18 @@ namespace voice_rec.Tests
         public DispatchTests(ProgramFixture p) { this.p = p; }
 
         private static int Sum(byte[] frame, int count) { return frame.Take(count).Sum(b => (int)b) % 256; }
+
+        /// <summary>A 商品数据 row of bzq_send_data under a bzq_send row that is being sent; its id.</summary>
+        private string QueueData(string data, string ip = "127.0.0.1", string room = "101")
+        {
+            p.Ui(() => p.Set("nowroomqty", 0));
+            string[,] values = { { "@room", room }, { "@ip", ip }, { "@data", data } };
+            p.Db.wf_sqldo_para("insert into bzq_send (sbno,roomno,ip,sendmessage,sendstate,senddesc,dotime) values (1,@room,@ip,'文件:商品','已发','发送中...',NOW())", values);
+            p.Db.wf_sqldo_para("insert into bzq_send_data (reid,sbno,roomno,ip,datatype,senddata,sendstate,dotime) select max(id),1,@room,@ip,'商品数据',@data,'未发',NOW() - INTERVAL 1 SECOND from bzq_send where sendmessage='文件:商品'", values);
+            return p.One("select max(id) from bzq_send_data");
+        }
+
+        private string DataState(string id) { return p.One("select concat(sendstate,'/',senddesc) from bzq_send_data where id=" + id); }
 
         [Fact]
         public void InfoRowReachesTheDeviceAsItsFrame()
@@ -40,8 +54,22 @@ namespace voice_rec.Tests
             string id = p.Queue("信息:无人");
             Assert.Equal("已发/远程设备无响应", p.Finished(id));
             Assert.Equal("1", p.One("select retrynum from bzq_send where id=" + id));
+            using (DeviceListener device = new DeviceListener(answer: 0x31))
+            {
+                // A device that keeps refusing the frame, or closes without a reply, ends the row after three tries.
+                id = p.Queue("信息:拒收");
+                Assert.Equal("已发/远程设备无响应", p.Finished(id));
+                Assert.Equal(3, device.Frames.Count);
+                device.Answer = frame => -1;
+                id = p.Queue("信息:不答");
+                Assert.Equal("已发/远程设备无响应", p.Finished(id));
+            }
             id = p.Queue("信息:无人", ip: "");
             Assert.Equal("已发/无效IP", p.Finished(id));
+            id = p.Queue("信息:无人", ip: "127.0.0.256");
+            Assert.Equal("已发/无效IP", p.Finished(id));
+            id = QueueData("A", ip: "127.0.0.256", room: "109");
+            Assert.True(ProgramFixture.Until(() => DataState(id) == "已发/无效IP", 30));
         }
 
         [Fact]
@@ -49,12 +77,9 @@ namespace voice_rec.Tests
         {
             using (DeviceListener device = new DeviceListener())
             {
-                string reid = p.Queue("文件:商品");
-                p.Db.wf_sqldo("update bzq_send set sendstate='已发',senddesc='发送中...' where id=" + reid);
-                string data = new string('A', 300);
-                p.Db.wf_sqldo("insert into bzq_send_data (reid,sbno,roomno,ip,datatype,senddata,sendstate,dotime) values (" + reid + ",1,'101','127.0.0.1','商品数据','" + data + "','未发',NOW() - INTERVAL 1 SECOND)");
-                string dataid = p.One("select max(id) from bzq_send_data");
-                Assert.True(ProgramFixture.Until(() => p.One("select concat(sendstate,'/',senddesc) from bzq_send_data where id=" + dataid) == "已发/成功", 30));
+                string dataid = QueueData(new string('A', 300));
+                string reid = p.One("select reid from bzq_send_data where id=" + dataid);
+                Assert.True(ProgramFixture.Until(() => DataState(dataid) == "已发/成功", 30));
                 var chunks = device.Wait(0x01, 3);
                 Assert.Equal(new[] { 128, 128, 44 }, chunks.Select(c => c[4] - 2));
                 Assert.Equal(new[] { 0x6660, 0x6661, 0x6662 }, chunks.Select(c => c[5] * 256 + c[6]));
@@ -66,6 +91,49 @@ namespace voice_rec.Tests
                 }
                 Assert.Equal("已发/成功", p.One("select concat(sendstate,'/',senddesc) from bzq_send where id=" + reid));
             }
+        }
+
+        [Fact]
+        public void SendDataChunkThatFailsGoesAgainToItsAddress()
+        {
+            using (DeviceListener device = new DeviceListener())
+            {
+                // The second chunk gets a read error (the record starts again), then no reply (the chunk goes again).
+                int n = 0;
+                int[] script = { 0x30, 0x31, 0x30, -1 };
+                device.Answer = frame => frame[3] == 0x01 && n < script.Length ? script[n++] : 0x30;
+                string id = QueueData(new string('A', 300));
+                Assert.True(ProgramFixture.Until(() => DataState(id) == "已发/成功", 30));
+                Assert.Equal(new[] { 0x6660, 0x6661, 0x6660, 0x6661, 0x6661, 0x6662 }, device.Wait(0x01, 6).Select(c => c[5] * 256 + c[6]));
+
+                // A device that cannot read the record ends it after the third try.
+                device.Answer = frame => 0x31;
+                id = QueueData(new string('B', 300));
+                Assert.True(ProgramFixture.Until(() => DataState(id) == "已发/远程设备无响应", 30));
+                Assert.Equal(new[] { 0x6660, 0x6660, 0x6660 }, device.Wait(0x01, 9).Skip(6).Select(c => c[5] * 256 + c[6]));
+            }
+        }
+
+        [Fact]
+        public void DispatchWaitsForADatabaseThatCannotBeReached()
+        {
+            BaseTool db = p.Form.basetool;
+            string good = db.MastSqlConnect;
+            ProgramFixture.Until(() => p.Get<int>("threadnum") == 0, 10);
+            try
+            {
+                // The next tick opens the connection again (livetime past 1200), to a server that is not there.
+                db.MastSqlConnect = good.Replace("Port=3306", "Port=1");
+                p.Set("livetime", 1201);
+                Thread.Sleep(3000);
+                Assert.True(p.Form.BeginInvoke(new Action(() => { })).AsyncWaitHandle.WaitOne(5000));
+                Assert.NotEqual(ConnectionState.Open, db.con_mysql.State);
+            }
+            finally
+            {
+                db.MastSqlConnect = good;
+            }
+            Assert.True(ProgramFixture.Until(() => db.con_mysql.State == ConnectionState.Open, 10));
         }
 
         [Fact]

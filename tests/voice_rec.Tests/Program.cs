@@ -115,15 +115,18 @@ namespace voice_rec.Tests
     public class ProgramCollection : ICollectionFixture<ProgramFixture> { }
 
     /// <summary>
-    /// Stands for a device on 127.0.0.1: keeps every frame that arrives and answers each with answer.
+    /// Stands for a device on 127.0.0.1: keeps every frame that arrives and answers each with the
+    /// byte Answer gives for it; -1 closes the connection without a reply.
     /// </summary>
     public class DeviceListener : IDisposable
     {
         public List<byte[]> Frames = new List<byte[]>();
+        public Func<byte[], int> Answer;
         private TcpListener listener;
 
-        public DeviceListener(int port = 8000, byte answer = 0x30)
+        public DeviceListener(int port = 8000, int answer = 0x30)
         {
+            Answer = frame => answer;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
@@ -134,7 +137,7 @@ namespace voice_rec.Tests
                     while (true)
                     {
                         Socket client = listener.AcceptSocket();
-                        new Thread(() => Serve(client, answer)) { IsBackground = true }.Start();
+                        new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
                 catch (SocketException) { }
@@ -142,7 +145,7 @@ namespace voice_rec.Tests
             }) { IsBackground = true }.Start();
         }
 
-        private void Serve(Socket client, byte answer)
+        private void Serve(Socket client)
         {
             byte[] data = new byte[65536];
             try
@@ -151,8 +154,11 @@ namespace voice_rec.Tests
                 int len;
                 while ((len = client.Receive(data)) > 0)
                 {
-                    lock (Frames) Frames.Add(data.Take(len).ToArray());
-                    client.Send(new byte[] { answer });
+                    byte[] frame = data.Take(len).ToArray();
+                    lock (Frames) Frames.Add(frame);
+                    int answer = Answer(frame);
+                    if (answer < 0) break;
+                    client.Send(new byte[] { (byte)answer });
                 }
             }
             catch (SocketException) { }

@@ -53,6 +53,9 @@ namespace voice_rec.Tests
                 Assert.Equal("已发/成功", p.Finished(id, 60));
                 Assert.Equal("2:\\WAVLIB\\请稍等.wav", Target(device.Wait(0x2c).Single()));
             }
+            // With no device to take the file, the row keeps the failure of the transfer.
+            string failed = p.Queue("语音库:请稍等");
+            Assert.Equal("失败/发送文件头失败", p.Finished(failed, 60));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace voice_rec.Tests
@@ -53,6 +54,14 @@ namespace voice_rec.Tests
                 p.Ui(() => p.Get<System.Windows.Forms.Timer>("hurry_timer").Enabled = true);
             }
             Assert.Equal(-1, result);
+        }
+
+        [Fact]
+        public void ConnectDatabaseOnAFirstRunMakesTheRegistryKey()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\bzq", false);
+            Assert.Equal(0, ProgramFixture.CallOn(new Form1(), "Connect_Database"));
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\bzq"));
         }
 
         [Fact]
