@@ -59,20 +59,31 @@ namespace voice_rec
                 request.ContentType = "application/json";
                 // 设置请求的长度
                 request.ContentLength = bs.Length;
-                // 有写入流对象，可以把内容写入到请求的服务器中
-                Stream requestStream = request.GetRequestStream();
-                // 写入请求的服务器中，Post请求的传输是通过请求体来传输的
-                requestStream.Write(bs, 0, bs.Length);
-                // 关闭流对象
-                requestStream.Close();
-                // 发送请求，获取响应对象
-                WebResponse response = request.GetResponse();
-                // 有读取流对象，可以读取服务器返回的数据
-                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
-                // 读取返回的数据
-                string str = reader.ReadToEnd();
-                reader.Close();
-                response.Close();
+                string str;
+                try
+                {
+                    // 有写入流对象，可以把内容写入到请求的服务器中
+                    Stream requestStream = request.GetRequestStream();
+                    // 写入请求的服务器中，Post请求的传输是通过请求体来传输的
+                    requestStream.Write(bs, 0, bs.Length);
+                    // 关闭流对象
+                    requestStream.Close();
+                    // 发送请求，获取响应对象
+                    WebResponse response = request.GetResponse();
+                    // 有读取流对象，可以读取服务器返回的数据
+                    StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
+                    // 读取返回的数据
+                    str = reader.ReadToEnd();
+                    reader.Close();
+                    response.Close();
+                }
+                catch (WebException ex)
+                {
+                    // The robot server could not be reached: the row is closed as failed.
+                    writelog("机器人语音库获取失败:" + ex.Message);
+                    basetool.wf_sqldo_para("update bzq_send set sendstate='已发',senddesc='云端获取数据失败',sendtime=" + getdate + " where id=@id", new string[,] { { "@id", pk_settaskwav } });
+                    return;
+                }
                 basetool.wf_sqldo("update bzq_send set sendstate='已发',senddesc='成功',sendtime=" + getdate + " where id='" + MySqlHelper.EscapeString(pk_settaskwav) + "'");
                 string[] stemp = str.Split(',');
                 a = 0;

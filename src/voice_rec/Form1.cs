@@ -757,22 +757,22 @@ namespace voice_rec
                 // form's own thread, one listener at a time.
                 Invoke((MethodInvoker)delegate
                 {
-                for (int j = 0; j < dataGridView3.Rows.Count - 1; j++)
-                {
-                    if (dataGridView3.Rows[j].Cells[2].Value.ToString() == getip)
+                    for (int j = 0; j < dataGridView3.Rows.Count - 1; j++)
                     {
-                        getroom = dataGridView3.Rows[j].Cells[4].Value.ToString();
-                        dataGridView3.Rows[j].Cells[3].Value = "接收中...";
-                        dataGridView3.Rows[j].Cells[3].Style.ForeColor = Color.Red;
-                        dataGridView3.Refresh();
-                        rowxh[j22] = j;
-                        break;
+                        if (dataGridView3.Rows[j].Cells[2].Value.ToString() == getip)
+                        {
+                            getroom = dataGridView3.Rows[j].Cells[4].Value.ToString();
+                            dataGridView3.Rows[j].Cells[3].Value = "接收中...";
+                            dataGridView3.Rows[j].Cells[3].Style.ForeColor = Color.Red;
+                            dataGridView3.Refresh();
+                            rowxh[j22] = j;
+                            break;
+                        }
                     }
-                }
 
-                dataGridView2.Rows[j22].Cells[2].Value = "接收中...";
-                dataGridView2.Rows[j22].Cells[2].Style.ForeColor = Color.Red;
-                dataGridView2.Refresh();
+                    dataGridView2.Rows[j22].Cells[2].Value = "接收中...";
+                    dataGridView2.Rows[j22].Cells[2].Style.ForeColor = Color.Red;
+                    dataGridView2.Refresh();
                 });
                 try
                 {

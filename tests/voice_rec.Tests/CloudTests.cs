@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Xunit;
 
@@ -84,6 +85,19 @@ namespace voice_rec.Tests
                     Assert.Equal(File.ReadAllBytes("c:\\robot_wavlib\\" + name + ".wav"), File.ReadAllBytes(uploaded));
                 }
                 Assert.True(new FileInfo("c:\\robot_wavlib\\欢迎光临.wav").Length > 80 * 1024);
+
+                // With the robot server out of reach, the row is closed as failed.
+                IWebProxy proxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+                try
+                {
+                    id = p.Queue("机器人语音库:欢迎");
+                    Assert.Equal("已发/云端获取数据失败", p.Finished(id));
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = proxy;
+                }
             }
             finally
             {
