@@ -95,10 +95,13 @@ namespace voice_rec
 
                         // SQL Server runs the procedure with exec, quotes doubled by hand; MySQL
                         // calls it with parameters.
-                        ssql = "exec p_robot_messagedo '"+ alltype[1].Replace("'", "''") + "','" +urlname.Replace("'", "''") + "','" + alltype[0].Replace("'", "''") +
-                            "','" +urlvalue.Replace("'", "''") + "'";
-                       if (this.g_databasetype == "SQL SERVER") basetool.wf_sqldo(ssql);
-                       else basetool.wf_sqldo_para("call p_robot_messagedo(@room,@name,@type,@value)", new string[,] { { "@room", alltype[1] }, { "@name", urlname }, { "@type", alltype[0] }, { "@value", urlvalue } });
+                        if (this.g_databasetype == "SQL SERVER")
+                        {
+                            ssql = "exec p_robot_messagedo '"+ alltype[1].Replace("'", "''") + "','" +urlname.Replace("'", "''") + "','" + alltype[0].Replace("'", "''") +
+                                "','" +urlvalue.Replace("'", "''") + "'";
+                            basetool.wf_sqldo(ssql);
+                        }
+                        else basetool.wf_sqldo_para("call p_robot_messagedo(@room,@name,@type,@value)", new string[,] { { "@room", alltype[1] }, { "@name", urlname }, { "@type", alltype[0] }, { "@value", urlvalue } });
                     } 
                     catch
                     {
