@@ -50,7 +50,7 @@ namespace voice_rec
                 // This drains cloud robot messages one at a time. It stops on a reply that is not
                 // "OK;", on a payload of 3 characters or fewer, or on any exception, including
                 // replies shorter than 3 characters or ones with too few ';' fields.
-                while  (1==1)
+                while  (true)
                 { 
                     //同步云端消息
                     getvalue = "";
@@ -75,10 +75,9 @@ namespace voice_rec
                         {
                             break;
                         }
-                        // Repeating ';' in the separator array is the same as a single ';'. Field
-                        // 2 has its first three characters dropped, the name runs up to the first
-                        // comma, and the value starts four characters after that comma.
-                        string[] alltype=getvalue.Split(new char[] {';',';',';'});
+                        // Field 2 has its first three characters dropped, the name runs up to the
+                        // first comma, and the value starts four characters after that comma.
+                        string[] alltype=getvalue.Split(';');
                         string urlnr=alltype[2];
                         urlnr=urlnr.Substring(3);
                         int xh=urlnr.IndexOf(",");
@@ -231,7 +230,7 @@ namespace voice_rec
                     string sendvalue = temp + lenstr + "*MESSAGE," + temp2 + "]" ;
         
                     Socket client;
-                    while (1 == 1) 
+                    while (true) 
                     {
                         IPEndPoint se = new IPEndPoint(IPAddress.Parse(watchserverip), 8077);
                         client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -748,11 +747,10 @@ namespace voice_rec
                              }
                              try
                              {
-                                 // Repeating '.' in the separator array has the same effect as a
-                                 // single '.'. A part count other than 4 marks the IP invalid, but
-                                 // the loop still parses the first four parts, so fewer parts
-                                 // throw and end in the catch with the same result.
-                                 string[] tempxx = chkip.Split(new char[] { '.', '.', '.' });
+                                 // A part count other than 4 marks the IP invalid, but the loop
+                                 // still parses the first four parts, so fewer parts throw and end
+                                 // in the catch with the same result.
+                                 string[] tempxx = chkip.Split('.');
                                  if (tempxx.Length != 4)
                                  {
                                      isok = "N";
@@ -814,7 +812,7 @@ namespace voice_rec
                          int xh = 0;
                          string clx = "Y";
 
-                         while (1==1)
+                         while (true)
                          {
                              dd = 0;
                              bool waitagain = false;

@@ -33,8 +33,7 @@ namespace voice_rec
             byte tempv = 0;
             byte[] sendvalue = new byte[4096];
             byte[] chararr = new byte[40];
-            string[] parmlist = { "&", "&", "&", "&", "&", "&" };
-            parmlist = ss.ToString().Split(parmlist, 6, StringSplitOptions.None);
+            string[] parmlist = ss.ToString().Split(new string[] { "&" }, 6, StringSplitOptions.None);
             string pk_settaskwav = parmlist[0];
             string roomno = parmlist[1];
             string roomip = parmlist[2];
@@ -226,7 +225,6 @@ namespace voice_rec
                         sendvalue[4] = 0x00;
                         sendvalue[5] = (byte)lasthurryxh;
                         sendvalue[6] = 0xFF;
-                        j = 7;
                         j = 6;
                         a = 5;
                         byte[] chararr1 = Encoding.Default.GetBytes(voicedata);
