@@ -20,7 +20,7 @@ namespace voice_rec {
 
 
         private int wf_js_state(string commandselect, long devno, byte[] dz) {
-            byte xor = 0;
+            byte checksum = 0;
             int f = 0;
             int i = 0;
             int ret = 0;
@@ -50,11 +50,11 @@ namespace voice_rec {
             dz[5] = (byte)((index + 8 + 5) % 256);
             i = 0;
             while (i < f) {
-                xor += dz[i];
+                checksum += dz[i];
                 i++;
             }
 
-            dz[f] = xor;
+            dz[f] = checksum;
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
@@ -63,7 +63,7 @@ namespace voice_rec {
         }
 
         private int wf_drink_tell(string commandselect, long devno, byte[] dz) {
-            byte xor = 0;
+            byte checksum = 0;
             int f = 0;
             int i = 0;
             int ret = 0;
@@ -93,11 +93,11 @@ namespace voice_rec {
             dz[5] = (byte)((index + 8 + 5) % 256);
             i = 0;
             while (i < f) {
-                xor += dz[i];
+                checksum += dz[i];
                 i++;
             }
 
-            dz[f] = xor;
+            dz[f] = checksum;
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
@@ -106,7 +106,7 @@ namespace voice_rec {
         }
 
         private int wf_send_voiceport(string commandselect, long devno, byte[] dz) {
-            byte xor = 0;
+            byte checksum = 0;
             int f = 0;
             int i = 0;
             int ret = 0;
@@ -136,11 +136,11 @@ namespace voice_rec {
             dz[5] = (byte)((index + 8 + 5) % 256);
             i = 0;
             while (i < f) {
-                xor += dz[i];
+                checksum += dz[i];
                 i++;
             }
 
-            dz[f] = xor;
+            dz[f] = checksum;
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
@@ -149,7 +149,7 @@ namespace voice_rec {
         }
 
         private int wf_send_distinguishport(string commandselect, long devno, byte[] dz) {
-            byte xor = 0;
+            byte checksum = 0;
             int f = 0;
             int i = 0;
             int ret = 0;
@@ -180,11 +180,11 @@ namespace voice_rec {
             dz[5] = (byte)((index + 8 + 5) % 256);
             i = 0;
             while (i < f) {
-                xor += dz[i];
+                checksum += dz[i];
                 i++;
             }
 
-            dz[f] = xor;
+            dz[f] = checksum;
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;

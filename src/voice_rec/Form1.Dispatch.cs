@@ -381,10 +381,10 @@ namespace voice_rec
 		         ssql = "select setvalue from BZQ_Set where setitem='是否提醒状态'";
                  try
                  {
-                     string[,] tempxx = basetool.wf_sqldo_fh(ssql, 1);
+                     string[,] settingrow = basetool.wf_sqldo_fh(ssql, 1);
                      // If the settings row is missing, indexing throws and is swallowed, which
                      // keeps the previous error-reminder flag.
-                     this.nowiserror = tempxx[0, 0];
+                     this.nowiserror = settingrow[0, 0];
                      if (this.nowiserror == "Y")
                          this.m_nowiserror = 1;
                      else
@@ -455,8 +455,8 @@ namespace voice_rec
                      TimeSpan timeSpan = dt.Subtract(qdtime).Duration();
                      // This gives total minutes of uptime. For example, 1 day 2 hours 5 minutes
                      // gives 1440+120+5 = 1565.
-                     long mintuenum = (timeSpan.Days * 1440) + (timeSpan.Hours * 60) + timeSpan.Minutes;
-                     label12.Text = dt.ToString("HH:mm") + " 本程序工作了:" + mintuenum.ToString() + "分钟；主发了：" + this.hurrycs.ToString() + "次；当前有：" + this.threadnum.ToString() + "个线程工作。 计时:"+this.livetime.ToString() ;
+                     long minutenum = (timeSpan.Days * 1440) + (timeSpan.Hours * 60) + timeSpan.Minutes;
+                     label12.Text = dt.ToString("HH:mm") + " 本程序工作了:" + minutenum.ToString() + "分钟；主发了：" + this.hurrycs.ToString() + "次；当前有：" + this.threadnum.ToString() + "个线程工作。 计时:"+this.livetime.ToString() ;
                      label2.Text = "当前正工作的房间:" + showmessage;
                  }
                  catch (Exception ex)
@@ -750,8 +750,8 @@ namespace voice_rec
                                  // A part count other than 4 marks the IP invalid, but the loop
                                  // still parses the first four parts, so fewer parts throw and end
                                  // in the catch with the same result.
-                                 string[] tempxx = chkip.Split('.');
-                                 if (tempxx.Length != 4)
+                                 string[] ipparts = chkip.Split('.');
+                                 if (ipparts.Length != 4)
                                  {
                                      isok = "N";
                                      strdesc = "无效IP";
@@ -759,7 +759,7 @@ namespace voice_rec
 
                                  for (int i3 = 0; i3 < 4; i3++)
                                  {
-                                     if (int.Parse(tempxx[i3]) < 0 || int.Parse(tempxx[i3]) > 255)
+                                     if (int.Parse(ipparts[i3]) < 0 || int.Parse(ipparts[i3]) > 255)
                                      {
                                          isok = "N";
                                          strdesc = "无效IP";
@@ -982,11 +982,11 @@ namespace voice_rec
 			// Encoding.Default is the machine's ANSI code page, so the byte count n can differ
 			// from the character count, and the same text may encode differently on another
 			// machine.
-			byte[] test=System.Text.Encoding.Default.GetBytes(commandselect);
-			n=test.Length;
+			byte[] bytes=System.Text.Encoding.Default.GetBytes(commandselect);
+			n=bytes.Length;
 			for (i=0;i<n;i++)
 			{
-			    dz[next]=test[i];
+			    dz[next]=bytes[i];
 			    next=next+1;
 			}
 

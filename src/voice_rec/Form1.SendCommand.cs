@@ -46,10 +46,10 @@ namespace voice_rec
                 string jsondata = JsonConvert.SerializeObject(new { custno = g_cloudno, wavlib = voicedata.Substring(7) });
                 writelog(jsondata);
 
-                string body = @"http://robot.example/Robot_wavlib.aspx";
+                string url = @"http://robot.example/Robot_wavlib.aspx";
 
                 // 封装请求对象
-                WebRequest request = WebRequest.Create(body);
+                WebRequest request = WebRequest.Create(url);
                 // 设置请求的方式
                 request.Method = "POST";
                 // 设置发送的内容

@@ -428,9 +428,9 @@ namespace voice_rec
         private void button7_Click(object sender, EventArgs e)
         {
             
-            OpenFileDialog GetFileName = new OpenFileDialog();
-            GetFileName.Filter = "(*.pgm)|*.pgm";
-            if (GetFileName.ShowDialog() != DialogResult.OK)
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "(*.pgm)|*.pgm";
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
             {
                 return;
             }
@@ -444,14 +444,14 @@ namespace voice_rec
                 req.ContentType = "application/json;charset=utf-8";
                 // The file bytes are placed raw between the JSON quotes, with no encoding or
                 // escaping. The filename is not escaped either.
-                string Head = "{ \"filename\":\"" + Path.GetFileName(GetFileName.FileName) + "\",\"data\":\"";
+                string Head = "{ \"filename\":\"" + Path.GetFileName(openFileDialog.FileName) + "\",\"data\":\"";
                 byte[] bHead = Encoding.UTF8.GetBytes(Head);
-                FileStream fRead = new FileStream(GetFileName.FileName, FileMode.Open);
-                byte[] bReader = new byte[fRead.Length];
-                int i = fRead.Read(bReader, 0, bReader.Length);
+                FileStream fRead = new FileStream(openFileDialog.FileName, FileMode.Open);
+                byte[] bFile = new byte[fRead.Length];
+                int i = fRead.Read(bFile, 0, bFile.Length);
                 fRead.Close();
                 byte[] b_send = new byte[i];
-                Array.Copy(bReader, b_send, i);
+                Array.Copy(bFile, b_send, i);
 
                 byte[] bLast = Encoding.UTF8.GetBytes("\"}");
                 // ContentLength must exactly equal the three parts written below, or the request

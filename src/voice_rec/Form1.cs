@@ -739,19 +739,19 @@ namespace voice_rec
 
             // xh is the slot index. Each slot's listener accepts connections until iswork stops
             // being "Y" and hands each connection to its own receive thread.
-            int j22 = int.Parse(xh.ToString());
-            portbagqty[j22] = 0;
-            samplebz[j22] = 0;
+            int slot = int.Parse(xh.ToString());
+            portbagqty[slot] = 0;
+            samplebz[slot] = 0;
             while (iswork == "Y")
             {
-                Socket connSocket = mySocket[j22].Accept();
-                // The added j22 makes each slot's timeout differ by a few milliseconds.
-                connSocket.ReceiveTimeout = 60000 + j22;
-                IPEndPoint remoiteEP = (IPEndPoint)connSocket.RemoteEndPoint;
+                Socket connSocket = mySocket[slot].Accept();
+                // The added slot number makes each slot's timeout differ by a few milliseconds.
+                connSocket.ReceiveTimeout = 60000 + slot;
+                IPEndPoint remoteEP = (IPEndPoint)connSocket.RemoteEndPoint;
                 string getip = "";
                 string getroom = "";
 
-                getip = remoiteEP.Address.ToString();
+                getip = remoteEP.Address.ToString();
                 // Count - 1 leaves out the grid's blank new-entry row. A client IP that is not in
                 // the grid leaves getroom empty and rowxh unchanged. The grids are changed on the
                 // form's own thread, one listener at a time.
@@ -765,13 +765,13 @@ namespace voice_rec
                             dataGridView3.Rows[j].Cells[3].Value = "接收中...";
                             dataGridView3.Rows[j].Cells[3].Style.ForeColor = Color.Red;
                             dataGridView3.Refresh();
-                            rowxh[j22] = j;
+                            rowxh[slot] = j;
                             break;
                         }
                     }
 
-                    dataGridView2.Rows[j22].Cells[2].Value = "接收中...";
-                    dataGridView2.Rows[j22].Cells[2].Style.ForeColor = Color.Red;
+                    dataGridView2.Rows[slot].Cells[2].Value = "接收中...";
+                    dataGridView2.Rows[slot].Cells[2].Style.ForeColor = Color.Red;
                     dataGridView2.Refresh();
                 });
                 try
@@ -779,7 +779,7 @@ namespace voice_rec
                     string ssql;
                     // Errors are swallowed so that a failed status update never stops the accept
                     // loop.
-                    ssql = "update bzq_voiceport set state='占用',begintime=" + getdate + ",fromip='" + wf_sqlvalue(getip) + "',fromroom='" + wf_sqlvalue(getroom) + "' where port=" + dataGridView2.Rows[j22].Cells[0].Value.ToString();
+                    ssql = "update bzq_voiceport set state='占用',begintime=" + getdate + ",fromip='" + wf_sqlvalue(getip) + "',fromroom='" + wf_sqlvalue(getroom) + "' where port=" + dataGridView2.Rows[slot].Cells[0].Value.ToString();
                     basetool.wf_sqldo(ssql);
                 }
                 catch
