@@ -972,8 +972,8 @@ namespace voice_rec
 			
 			dz[3]=20;//投屏
 
-			dz[4]=(byte)0;
-			dz[5]=(byte)0;
+			dz[4]=0;
+			dz[5]=0;
 			
 			dz[6]=lasthurryxh; //序号
 			dz[7]=255; // 保留

@@ -197,7 +197,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x13;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         j = 6;
                         sendvalue[j] = (byte)System.DateTime.Now.Hour;
                         sendvalue[j + 1] = (byte)System.DateTime.Now.Minute;
@@ -223,7 +223,7 @@ namespace voice_rec
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x12;
                         sendvalue[4] = 0x00;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         sendvalue[6] = 0xFF;
                         j = 6;
                         a = 5;
@@ -276,7 +276,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x11;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         j = 6;
                         sendvalue[j] = 255;
                         sendvalue[j + 1] = 0x09;
@@ -307,7 +307,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         f = (j + 1);
                     }
@@ -317,7 +317,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x11;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         j = 6;
                         sendvalue[j] = 0;
                         sendvalue[j + 1] = 0;
@@ -333,7 +333,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         f = (j + 1);
                     }
@@ -344,7 +344,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x11;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         j = 6;
                         sendvalue[j] = 70;
                         sendvalue[j + 1] = 70;
@@ -359,7 +359,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         f = (j + 1);
                     }
@@ -385,7 +385,7 @@ namespace voice_rec
                             a = 5;
                             for (int k = 0; k < errornum; k++)
                             {
-                                sendvalue[a] = (byte)(9);
+                                sendvalue[a] = 9;
                                 sendvalue[a + 1] = (byte)(g_error_xh);
                                 sendvalue[a + 2] = (byte)(errorsticknum);
                                 a += 3;
@@ -401,7 +401,7 @@ namespace voice_rec
                                 tempv += sendvalue[a];
                             sendvalue[j] = (byte)(tempv % 256);
                             sendvalue[j + 1] = 0x2A;
-                            sendvalue[j + 2] = (byte)(m_nowiserror);
+                            sendvalue[j + 2] = m_nowiserror;
                             j += 3;
                             f = (j + 1);
                         }
@@ -411,13 +411,13 @@ namespace voice_rec
                             sendvalue[1] = (byte)(kfcode / 256);
                             sendvalue[2] = (byte)(kfcode % 256);
                             sendvalue[3] = 0x11;
-                            sendvalue[5] = (byte)lasthurryxh;
+                            sendvalue[5] = lasthurryxh;
                             a = 6;
                             for (int k = 0; k < errornum; k++)
                             {
                                 sendvalue[a] = (byte)(errorsticknum);
-                                sendvalue[a + 1] = (byte)(21);
-                                sendvalue[a + 2] = (byte)(22);
+                                sendvalue[a + 1] = 21;
+                                sendvalue[a + 2] = 22;
                                 a += 3;
                             }
                             j = a;
@@ -431,7 +431,7 @@ namespace voice_rec
                                 tempv += sendvalue[a];
                             sendvalue[j] = (byte)(tempv % 256);
                             sendvalue[j + 1] = 0x2A;
-                            sendvalue[j + 2] = (byte)(m_nowiserror);
+                            sendvalue[j + 2] = m_nowiserror;
                             j += 3;
                             f = (j + 1);
 
@@ -445,7 +445,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x11;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         j = 6;
                         for (int k = 0; k < hurrynum; k++)
                         {
@@ -474,7 +474,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         f = (j + 1);
                     }
@@ -485,7 +485,7 @@ namespace voice_rec
                         sendvalue[1] = (byte)(kfcode / 256);
                         sendvalue[2] = (byte)(kfcode % 256);
                         sendvalue[3] = 0x11;
-                        sendvalue[5] = (byte)lasthurryxh;
+                        sendvalue[5] = lasthurryxh;
                         e = 6;
                         g = a;
                         byte[] chararr1 = Encoding.Default.GetBytes(voicedata);
@@ -535,7 +535,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         f = (j + 1);
                     }
@@ -564,7 +564,7 @@ namespace voice_rec
                             sendvalue[1] = (byte)(kfcode / 256);
                             sendvalue[2] = (byte)(kfcode % 256);
                             sendvalue[3] = 0x11;
-                            sendvalue[5] = (byte)lasthurryxh;
+                            sendvalue[5] = lasthurryxh;
                             j = 6;
                             e = a;
                             for (int k = 0; k < hurrynum; k++)
@@ -671,7 +671,7 @@ namespace voice_rec
                                 tempv += sendvalue[a];
                             sendvalue[e] = (byte)(tempv % 256);
                             sendvalue[e + 1] = 0x2A;
-                            sendvalue[e + 2] = (byte)(m_nowiserror);
+                            sendvalue[e + 2] = m_nowiserror;
                             e += 3;
                         }
                         else
@@ -710,7 +710,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         sendvalue[j] = (0x00);
                         sendvalue[j + 1] = (0x00);
@@ -752,7 +752,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         sendvalue[j] = (0x00);
                         sendvalue[j + 1] = (0x00);
@@ -792,7 +792,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         if (j > 250)
                         {
@@ -828,7 +828,7 @@ namespace voice_rec
                             tempv += sendvalue[a];
                         sendvalue[j] = (byte)(tempv % 256);
                         sendvalue[j + 1] = 0x2A;
-                        sendvalue[j + 2] = (byte)(m_nowiserror);
+                        sendvalue[j + 2] = m_nowiserror;
                         j += 3;
                         if (j > 250)
                         {
@@ -868,7 +868,7 @@ namespace voice_rec
                                 tempv += sendvalue[a];
                             sendvalue[j] = (byte)(tempv % 256);
                             sendvalue[j + 1] = 0x2A;
-                            sendvalue[j + 2] = (byte)(m_nowiserror);
+                            sendvalue[j + 2] = m_nowiserror;
                             j += 3;
                             f = (j + 1);
                         }
@@ -896,7 +896,7 @@ namespace voice_rec
                                 tempv += sendvalue[a];
                             sendvalue[j] = (byte)(tempv % 256);
                             sendvalue[j + 1] = 0x2A;
-                            sendvalue[j + 2] = (byte)(m_nowiserror);
+                            sendvalue[j + 2] = m_nowiserror;
                             j += 3;
                             if (j > 250)
                             {

@@ -250,16 +250,16 @@ namespace voice_rec
                             }
 
                             yhjscount = 0;
-                            senddata[0] = (byte)0x24;
+                            senddata[0] = 0x24;
                             // The device number is sent as two bytes, so only its low 16 bits
                             // reach the device.
                             senddata[1] = (byte)(oknum / 0x100);
                             senddata[2] = (byte)(oknum % 0x100);
-                            senddata[3] = (byte)0x01;//hurryxh
+                            senddata[3] = 0x01;//hurryxh
                             // The checksum is the byte-wise sum of every byte from 0x24 through
                             // the last data byte. Only its low 8 bits are sent, in the byte after
                             // the data.
-                            yhjscount = 0x24 + (long)(oknum / 0x100) + (long)(oknum % 0x100) + 0x01;
+                            yhjscount = 0x24 + oknum / 0x100 + oknum % 0x100 + 0x01;
 
                             // The length byte is the chunk size plus 2 address bytes. A full chunk
                             // gives 128 + 2 = 130.
@@ -276,9 +276,9 @@ namespace voice_rec
                                 yhjscount = yhjscount + data[j + nowlen];
                             }
                             senddata[j + 7] = (byte)yhjscount;
-                            senddata[j + 8] = (byte)0x2a;//*
+                            senddata[j + 8] = 0x2a;//*
                             senddata[j + 9] = (byte)(nowpos / 65536);//高段号
-                            senddata[j + 10] = (byte)0;//是否需要返回判断
+                            senddata[j + 10] = 0;//是否需要返回判断
 
                             IPEndPoint ipep = new IPEndPoint(IPAddress.Parse(ip), 8000); //把ip和端口转化为IPEndPoint 实例
                             Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);  //创建一个Tcpsocket
@@ -289,7 +289,7 @@ namespace voice_rec
                                 // Frame size is 7 header bytes, plus the chunk, plus checksum,
                                 // '*', segment byte and flag. A full chunk gives 128 + 11 = 139
                                 // bytes.
-                                server.Send(senddata, 0, (int)j + 11, SocketFlags.None);  //发送信息
+                                server.Send(senddata, 0, j + 11, SocketFlags.None);  //发送信息
                                 Thread.Sleep(10);
                                 bool needrop = true;
                                 try
@@ -527,10 +527,10 @@ namespace voice_rec
 
             wf_setkfsend(roomno, ip);
 
-            data[0] = (byte)0x24;
+            data[0] = 0x24;
             data[1] = (byte)(devno / 0x100);
             data[2] = (byte)(devno % 0x100);
-            data[3] = (byte)0x2f;//命令符2f
+            data[3] = 0x2f;//命令符2f
             j = 0x24 + (int)(devno / 0x100) + (int)(devno % 0x100) + 0x2f; //计算校验码
             data[6] = (byte)int.Parse(senddata.Substring(3, 2));//音量
             j = j + int.Parse(senddata.Substring(3, 2));
@@ -552,13 +552,13 @@ namespace voice_rec
             data[5] = (byte)(i % 256);
             j = j + (i % 256);
             data[8 + i - 10] = (byte)(j % 0x100);
-            data[9 + i - 10] = (byte)0x2a;//*
-            data[10 + i - 10] = (byte)0x01;//高段号
-            data[11 + i - 10] = (byte)0;//是否需要返回判断
-            data[12 + i - 10] = (byte)0;
-            data[13 + i - 10] = (byte)0;
+            data[9 + i - 10] = 0x2a;//*
+            data[10 + i - 10] = 0x01;//高段号
+            data[11 + i - 10] = 0;//是否需要返回判断
+            data[12 + i - 10] = 0;
+            data[13 + i - 10] = 0;
 
-            if (wf_net_senddata(ip, data, (int)i + 4, devno.ToString()) > 0)
+            if (wf_net_senddata(ip, data, i + 4, devno.ToString()) > 0)
             {
                 string sql = "update bzq_send set sendstate='已发',senddesc='成功',sendtime=" + getdate + " where id=" + id;
                 basetool.wf_sqldo (sql);
@@ -572,10 +572,10 @@ namespace voice_rec
             int j = 0;
 
             wf_setkfsend(roomno, ip);
-            data[0] = (byte)0x24;
+            data[0] = 0x24;
             data[1] = (byte)(devno / 0x100);
             data[2] = (byte)(devno % 0x100);
-            data[3] = (byte)0x30;
+            data[3] = 0x30;
             j = 0;
             int i = 3;
             int k = 6;
@@ -587,7 +587,7 @@ namespace voice_rec
                 k = k + 2;
                 i = i + 5;
             }
-            data[4] = (byte)(0);
+            data[4] = 0;
             // The length byte is the header-plus-pairs size plus 2. With two relays, k = 10 and
             // the length byte is 12.
             data[5] = (byte)(k + 2);
@@ -596,10 +596,10 @@ namespace voice_rec
             for (i = 0; i < k; i++) j = j + data[i];
 
             data[k] = (byte)(j % 0x100);//校验码
-            data[k + 1] = (byte)0x2a;//*
+            data[k + 1] = 0x2a;//*
             data[k + 2] = m_nowiserror;//是否需要返回判断
 
-            if (wf_net_senddata(ip, data, (int)k + 3, devno.ToString()) > 0)
+            if (wf_net_senddata(ip, data, k + 3, devno.ToString()) > 0)
             {
                 string sql = "update bzq_send set sendstate='已发',senddesc='成功',sendtime=" + getdate + " where id=" + id;
                 basetool.wf_sqldo (sql);
@@ -648,11 +648,11 @@ namespace voice_rec
             int k = 0;
 
             wf_setkfsend(roomno, ip);
-            data[0] = (byte)0x24;
+            data[0] = 0x24;
             // File-transfer frames always use device address 0x0001, whatever devno holds.
-            data[1] = (byte)(0 / 0x100);
-            data[2] = (byte)(1 % 0x100);
-            data[3] = (byte)0x2c;//命令符
+            data[1] = 0 / 0x100;
+            data[2] = 1 % 0x100;
+            data[3] = 0x2c;//命令符
             // 0x51 is the sum of the fixed header bytes 0x24 + 0x00 + 0x01 + 0x2c, so the header
             // is already counted in the checksum.
             j = 0x51; //校验初值
@@ -664,9 +664,9 @@ namespace voice_rec
             j = j + (tfilelen / 0x100);
             data[5] = (byte)(tfilelen % 0x100);//同上 （tofile+2+8）的低八位
             j = j + (tfilelen % 0x100);
-            data[6] = (byte)(0 / 0x100);//序号
+            data[6] = 0 / 0x100;//序号
             j = j + (0 / 0x100);
-            data[7] = (byte)(0 % 0x100);
+            data[7] = 0 % 0x100;
             j = j + (0 % 0x100);
             for (k = 0; k < tofile.Length; k++)
             {
@@ -676,9 +676,9 @@ namespace voice_rec
             k = tofile.Length;
             data[8 + k] = (byte)(j % 0x100);
             data[9 + k] = 0x2a;//*
-            data[10 + k] = (byte)0;//	是否需要返回判断
+            data[10 + k] = 0;//	是否需要返回判断
 
-            return wf_net_senddata(ip, data, (int)k + 11, devno.ToString());
+            return wf_net_senddata(ip, data, k + 11, devno.ToString());
 
         }
 
@@ -736,10 +736,10 @@ namespace voice_rec
                 wf_setkfsend(roomno, ip);
                 writelchs = "开始:" + DateTime.Now.ToString();
 
-                data[0] = (byte)0x24;
-                data[1] = (byte)(0 / 0x100);
-                data[2] = (byte)(1 % 0x100);
-                data[3] = (byte)0x2d;//命令符
+                data[0] = 0x24;
+                data[1] = 0 / 0x100;
+                data[2] = 1 % 0x100;
+                data[3] = 0x2d;//命令符
 
                 // 0x52 is the sum of the header bytes 0x24 + 0x00 + 0x01 + 0x2d.
                 j = 0x52; //校验初值
@@ -772,11 +772,11 @@ namespace voice_rec
                 i = tlen - 10;
                 data[8 + i] = (byte)(j % 0x100);
                 data[9 + i] = 0x2a;//*
-                data[10 + i] = (byte)1;//	是否需要返回判断
+                data[10 + i] = 1;//	是否需要返回判断
                 writelchs = writelchs + "开始发送：" + DateTime.Now.ToString();
                 // The first block that fails aborts the transfer with -1. Later blocks are not
                 // attempted.
-                if (wf_net_senddata(ip, data, (int)i + 11, devno.ToString()) < 0) return -1;
+                if (wf_net_senddata(ip, data, i + 11, devno.ToString()) < 0) return -1;
                 k++;
                 tpos = tpos + tlen - 10;
                 writelchs = writelchs + "发送完毕：" + DateTime.Now.ToString();
@@ -794,10 +794,10 @@ namespace voice_rec
             int k = 0;
 
             wf_setkfsend(roomno, ip);
-            data[0] = (byte)0x24;
-            data[1] = (byte)(0 / 0x100);
-            data[2] = (byte)(1 % 0x100);
-            data[3] = (byte)0x2e;//命令符
+            data[0] = 0x24;
+            data[1] = 0 / 0x100;
+            data[2] = 1 % 0x100;
+            data[3] = 0x2e;//命令符
             // 0x53 is the sum of the header bytes 0x24 + 0x00 + 0x01 + 0x2e. The end frame carries
             // no payload, so its length is 10.
             j = 0x53; //校验初值
@@ -813,9 +813,9 @@ namespace voice_rec
             j = j + (k % 0x100);
             data[8 + k] = (byte)(j % 0x100);
             data[9 + k] = 0x2a;//*
-            data[10 + k] = (byte)1;//	是否需要返回判断
+            data[10 + k] = 1;//	是否需要返回判断
 
-            return wf_net_senddata(ip, data, (int)k + 11, devno.ToString());
+            return wf_net_senddata(ip, data, k + 11, devno.ToString());
 
         }
 
@@ -1032,7 +1032,7 @@ namespace voice_rec
                             client = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                             client.ReceiveTimeout = 6000;// 6秒钟接收超时
                             client.Connect(serverPoint);    //建立连接
-                            client.Send(dz, 0, (int)sendlen, SocketFlags.None);  //发送信息
+                            client.Send(dz, 0, sendlen, SocketFlags.None);  //发送信息
                             int len = client.Receive(chsenddata);
 
                             if (len > 0)

@@ -156,26 +156,26 @@ namespace voice_rec
             // The fmt chunk is 16 bytes: PCM format 1, one channel, sample rate 0x7d00 (32000),
             // byte rate 0xfa00 (64000), block align 2 and 16 bits. Together with the doubled
             // sample count this makes twice the 16000 rate written by text_to_speech.
-            fs.WriteByte((Byte)16);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)1);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)1);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0x7d);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0xfa);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)2);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)16);
-            fs.WriteByte((Byte)0);
+            fs.WriteByte(16);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(1);
+            fs.WriteByte(0);
+            fs.WriteByte(1);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0x7d);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0xfa);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(2);
+            fs.WriteByte(0);
+            fs.WriteByte(16);
+            fs.WriteByte(0);
 
             byTemp = System.Text.Encoding.ASCII.GetBytes("data");
             fs.Write(byTemp, 0, 4);
@@ -305,28 +305,28 @@ namespace voice_rec
 
             byTemp = System.Text.Encoding.ASCII.GetBytes("WAVEfmt ");
             fs.Write(byTemp, 0, 8);
-            fs.WriteByte((Byte)16);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)1);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)1);
-            fs.WriteByte((Byte)0);
+            fs.WriteByte(16);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(1);
+            fs.WriteByte(0);
+            fs.WriteByte(1);
+            fs.WriteByte(0);
             // The sample rate is 0x3e80 (16000) and the byte rate is 0x7d00 (32000), one 16-bit
             // channel.
-            fs.WriteByte((Byte)0x80);
-            fs.WriteByte((Byte)0x3e);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0x7d);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)2);
-            fs.WriteByte((Byte)0);
-            fs.WriteByte((Byte)16);
-            fs.WriteByte((Byte)0);
+            fs.WriteByte(0x80);
+            fs.WriteByte(0x3e);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(0x7d);
+            fs.WriteByte(0);
+            fs.WriteByte(0);
+            fs.WriteByte(2);
+            fs.WriteByte(0);
+            fs.WriteByte(16);
+            fs.WriteByte(0);
 
             byTemp = System.Text.Encoding.ASCII.GetBytes("data");
             fs.Write(byTemp, 0, 4);
