@@ -54,21 +54,17 @@ namespace voice_rec
         public int wf_sql_init()
         {
             Microsoft.Win32.RegistryKey local = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey info = null;
             // The key is made on the first run; d:\dosql.txt is used when the registry value is absent.
-            info = local.CreateSubKey("Software\\Microsoft\\bzq");
-            g_dosql = info.GetValue("异常日志".ToString(), "d:\\dosql.txt").ToString();
+            Microsoft.Win32.RegistryKey info = local.CreateSubKey("Software\\Microsoft\\bzq");
+            g_dosql = info.GetValue("异常日志", "d:\\dosql.txt").ToString();
             info.Close();
             local.Close();
 
             if (File.Exists(g_dosql))
             {
-                double len;
-                len = new System.IO.FileInfo(g_dosql).Length;
-
                 // A log over 100000 bytes is deleted rather than truncated, so the next write
                 // starts a new file.
-                if (len > 100000)
+                if (new System.IO.FileInfo(g_dosql).Length > 100000)
                     File.Delete(g_dosql);
             }
 
@@ -197,13 +193,11 @@ namespace voice_rec
             }
             catch (Exception ex)
             {
-                string exm = ex.ToString();
-                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + exm);
+                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + ex.ToString());
 
                 // On failure the result has zero rows, so callers can test GetLength(0) == 0 the
                 // same way as for an empty result.
-                string[,] res = new string[0, 1];
-                return res;
+                return new string[0, 1];
             }
         }
 
@@ -260,13 +254,11 @@ namespace voice_rec
             }
             catch (Exception ex)
             {
-                string exm = ex.ToString();
-                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + exm);
+                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + ex.ToString());
 
                 // The error result is a single zero byte, not null. Callers cannot tell it apart
                 // from a real 1-byte value.
-                byte[] res = new byte[1];
-                return res;
+                return new byte[1];
             }
         }
 
@@ -306,8 +298,7 @@ namespace voice_rec
             }
             catch (Exception ex)
             {
-                string exm = ex.ToString();
-                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + exm);
+                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + ex.ToString());
             }
         }
 
@@ -434,8 +425,7 @@ namespace voice_rec
             }
             catch (Exception ex)
             {
-                string exm = ex.ToString();
-                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + exm);
+                wf_writelog(DateTime.Now.ToString() + " 执行语句:" + sqldo + "\r\n错误:" + ex.ToString());
 
                 // On failure the result is "", the same as for no row.
                 return "";

@@ -23,7 +23,6 @@ namespace voice_rec {
             byte checksum = 0;
             int f = 0;
             int i = 0;
-            int ret = 0;
             int index = 0;
             dz[0] = 0x24;
             dz[1] = (byte)(devno / 256);
@@ -58,15 +57,13 @@ namespace voice_rec {
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
-            ret = f + 1;
-            return ret;
+            return f + 1;
         }
 
         private int wf_drink_tell(string commandselect, long devno, byte[] dz) {
             byte checksum = 0;
             int f = 0;
             int i = 0;
-            int ret = 0;
             int index = 0;
             dz[0] = 0x24;
             dz[1] = (byte)(devno / 256);
@@ -101,15 +98,13 @@ namespace voice_rec {
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
-            ret = f + 1;
-            return ret;
+            return f + 1;
         }
 
         private int wf_send_voiceport(string commandselect, long devno, byte[] dz) {
             byte checksum = 0;
             int f = 0;
             int i = 0;
-            int ret = 0;
             int index = 0;
             dz[0] = 0x24;
             dz[1] = (byte)(devno / 256);
@@ -144,15 +139,13 @@ namespace voice_rec {
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
-            ret = f + 1;
-            return ret;
+            return f + 1;
         }
 
         private int wf_send_distinguishport(string commandselect, long devno, byte[] dz) {
             byte checksum = 0;
             int f = 0;
             int i = 0;
-            int ret = 0;
             int index = 0;
             dz[0] = 0x24;
             dz[1] = (byte)(devno / 256);
@@ -188,8 +181,7 @@ namespace voice_rec {
             dz[f + 1] = 0x2A;
             dz[f + 2] = 0;
             f = f + 3;
-            ret = f + 1;
-            return ret;
+            return f + 1;
         }
 
         private int wf_send_aircontrol(string id, string roomno, string dotime, long devno, string ip, string commandselect) {

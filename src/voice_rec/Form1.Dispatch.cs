@@ -178,11 +178,7 @@ namespace voice_rec
                 // four-digit groups.
                 byte[] bt = Encoding.Unicode.GetBytes(ch[i].ToString());
 
-                string tempa  =bt[1].ToString("X2");
-                string tempb = bt[0].ToString("X2");
-
-                string temp=tempa  + tempb;
-                dest += temp;
+                dest += bt[1].ToString("X2") + bt[0].ToString("X2");
             }
             return dest;
         }
@@ -213,8 +209,7 @@ namespace voice_rec
                     basetool.wf_sqldo(ssql);
         
                     string temp="[IC*"+tempshuju[0,1] + "*";
-                    string temp2 = tempshuju[0,0];
-                    temp2=StringToUnicode(temp2);
+                    string temp2 = StringToUnicode(tempshuju[0,0]);
         
                     // The length field counts the hex payload plus 8. For the two-character text
                     // "ab" the payload is 8 hex digits, so xh=16, which is "10" in hex and is
@@ -274,7 +269,7 @@ namespace voice_rec
                                         num=num+1;
                                     }
                                 } 
-                                catch (SocketException ex)
+                                catch (SocketException)
                                 {
                                     client.Disconnect(false);
                                     num=20;
@@ -961,7 +956,6 @@ namespace voice_rec
 		    int next=0;
 			int i=0;
 			int n = 0;
-			int xh;
 
 			dz[0]=36; //开始设定
 
@@ -1016,8 +1010,7 @@ namespace voice_rec
 			// and 20 is returned. The caller must size dz to hold at least command length + 14
 			// bytes.
 			next=next+3;
-			xh=next+1;
-            return xh;
+            return next+1;
 		}
 	 
 	}

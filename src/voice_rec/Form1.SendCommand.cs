@@ -32,7 +32,6 @@ namespace voice_rec
             byte tempb = 0;
             byte tempv = 0;
             byte[] sendvalue = new byte[4096];
-            byte[] chararr = new byte[40];
             string[] parmlist = ss.ToString().Split(new string[] { "&" }, 6, StringSplitOptions.None);
             string pk_settaskwav = parmlist[0];
             string roomno = parmlist[1];

@@ -291,7 +291,6 @@ namespace voice_rec
                                 // bytes.
                                 server.Send(senddata, 0, j + 11, SocketFlags.None);  //发送信息
                                 Thread.Sleep(10);
-                                bool needrop = true;
                                 try
                                 {
                                     int len = server.Receive(recvdata);
@@ -302,12 +301,10 @@ namespace voice_rec
                                         if (recvdata[0] == 0x30)
                                         {
                                             server.Disconnect(false);
-                                            needrop = false;
                                         }
                                         else if (recvdata[0] == 0x31)
                                         {
                                             server.Disconnect(false);
-                                            needrop = false;
                                             writelog("设备" + devno + "读取数据错误" + recvdata[0].ToString() + " " + recvdata[1].ToString());
                                             nowretryi++;
                                             if (nowretryi < 3)
@@ -345,7 +342,7 @@ namespace voice_rec
                                     nowretryi = 20;
                                 }
                             }
-                            catch (SocketException ex)
+                            catch (SocketException)
                             {
                                 if (server.Connected) server.Disconnect(false);
                                 lchsenderr = "远程设备无响应";
@@ -486,9 +483,6 @@ namespace voice_rec
         //tts语音文本发送房间控制
         private int wf_sendroomcontrol_tts(string id, string roomno, string dotime, long devno, string ip, string senddata)
         {
-            byte[] data = new byte[1024];
-            int j = 0;
-
             wf_setkfsend(roomno, ip);
 
             int volume = int.Parse(senddata.Substring(4, 2));//音量
@@ -643,7 +637,6 @@ namespace voice_rec
         private int wf_sendfilebegin(string id, string roomno, string dotime, long devno, string ip, string tofilename)
         {
             byte[] data = new byte[1024];
-            int maxlung = 128;
             int j = 0;
             int k = 0;
 
@@ -1004,19 +997,14 @@ namespace voice_rec
         private int wf_net_senddata(string toip, byte[] dz, int sendlen, string nowdevno)
         {
             int thisretry = 0;
-            int retrycount = 0;//重试次数
-            String msiderr = "";
             byte[] chsenddata = new byte[40];
             Socket client = null;
             IPEndPoint serverPoint = null;
-            thisretry = 0;
             //连接固件
             while (true)
             {
                 try
                 {
-                    retrycount++;
-                    serverPoint = null;
                     serverPoint = new IPEndPoint(IPAddress.Parse(toip), 8000);
                     bool needrop = true;
                     bool reconnect = false;
@@ -1059,7 +1047,6 @@ namespace voice_rec
                         }
                         catch (SocketException ex)
                         {
-                            msiderr = "远程设备无响应";
                             writelog("设备" + nowdevno + "链接错误2：" + ex.Message);
                             client.Disconnect(false);
                             client.Close();
@@ -1082,7 +1069,6 @@ namespace voice_rec
                 }
                 catch (SocketException ex1)
                 {
-                    msiderr = "远程设备无响应";
                     writelog("设备" + nowdevno + "链接错误1：" + ex1.Message);
                     thisretry++;
                     Thread.Sleep(200);
@@ -1110,7 +1096,6 @@ namespace voice_rec
             }
             catch (Exception ex)
             {
-                msiderr = "远程设备无响应";
                 writelog("设备" + nowdevno + "链接错误3：" + ex.Message);
                 return -1;
             }

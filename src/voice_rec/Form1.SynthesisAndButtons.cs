@@ -142,13 +142,12 @@ namespace voice_rec
             // bytes. The RIFF size adds the 36 header bytes that follow this field. For out_len
             // 102 that is 204 + 36 = 240.
             Int64 lv = out_len * 2+36;
-            Byte v = new Byte();
             // Sizes are written little-endian one byte at a time. Each byte is masked to 0xFF
             // first, so Convert.ToByte never overflows.
-            v = Convert.ToByte(lv & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 8) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 16) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 24) & 0xFF); fs.WriteByte(v);
+            fs.WriteByte(Convert.ToByte(lv & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 8) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 16) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 24) & 0xFF));
 
 
             byTemp = System.Text.Encoding.ASCII.GetBytes("WAVEfmt ");
@@ -180,10 +179,10 @@ namespace voice_rec
             byTemp = System.Text.Encoding.ASCII.GetBytes("data");
             fs.Write(byTemp, 0, 4);
             lv = out_len * 2;
-            v = Convert.ToByte(lv & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 8) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 16) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 24) & 0xFF); fs.WriteByte(v);
+            fs.WriteByte(Convert.ToByte(lv & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 8) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 16) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 24) & 0xFF));
 
 
 
@@ -296,11 +295,10 @@ namespace voice_rec
             // The RIFF size is the audio byte count plus the 36 header bytes that follow this
             // field.
             Int64 lv = copy_pos + 36;
-            Byte v = new Byte();
-            v = Convert.ToByte(lv & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 8) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 16) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 24) & 0xFF); fs.WriteByte(v);
+            fs.WriteByte(Convert.ToByte(lv & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 8) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 16) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 24) & 0xFF));
 
 
             byTemp = System.Text.Encoding.ASCII.GetBytes("WAVEfmt ");
@@ -331,10 +329,10 @@ namespace voice_rec
             byTemp = System.Text.Encoding.ASCII.GetBytes("data");
             fs.Write(byTemp, 0, 4);
             lv = copy_pos;
-            v = Convert.ToByte(lv & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 8) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 16) & 0xFF); fs.WriteByte(v);
-            v = Convert.ToByte((lv >> 24) & 0xFF); fs.WriteByte(v);
+            fs.WriteByte(Convert.ToByte(lv & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 8) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 16) & 0xFF));
+            fs.WriteByte(Convert.ToByte((lv >> 24) & 0xFF));
 
 
 

@@ -46,11 +46,11 @@ namespace voice_rec
                 }
                 catch (Win32Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
                 catch (InvalidOperationException ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
 
             }
@@ -115,13 +115,12 @@ namespace voice_rec
                 Path = Path.Substring(8, Path.Length - 8);
             }
 
-            string fullpath = Path;
             nowfilenamewithpath = Path;
             // Assumes the assembly file name is 13 characters long (for example "voice_rec.exe");
             // the last 13 characters of the code-base path are cut off to leave the folder, ending
             // in a slash. A renamed executable shifts this folder and breaks every path built from
             // nowpath.
-            nowpath = fullpath.Substring(0, fullpath.Length - 13);
+            nowpath = Path.Substring(0, Path.Length - 13);
             nowpath = nowpath.Replace("/", "\\");
 
             textBox4.Text = "当前路径:" + Path.Substring(0, Path.Length - 13) + "\r\n" + textBox4.Text;
@@ -337,8 +336,7 @@ namespace voice_rec
             if (ss11.Length > 0)
             {
                 int allsbqty = int.Parse(ss11[0, 0]);
-                string getlocalip = localip;
-                string[] arrStr = getlocalip.Split(';');
+                string[] arrStr = localip.Split(';');
 
 
                 voiceportnum = 0;
@@ -455,7 +453,7 @@ namespace voice_rec
                             porttype[j1] = "接听";
                             mySocket[j1].Listen(10000);
                         }
-                        catch (Exception er)
+                        catch (Exception)
                         {
                             // A voice slot whose bind fails is skipped without advancing j1, so
                             // the next device reuses that slot and the row in dataGridView2 stays
@@ -528,7 +526,7 @@ namespace voice_rec
                                 mySocket[j1].Listen(10000);
                             }
                         }
-                        catch (Exception er)
+                        catch (Exception)
                         {
                             // As in the voice pass, a slot whose bind fails is skipped.
                             mySocket[j1].Dispose();
@@ -997,8 +995,7 @@ namespace voice_rec
         public string wf_findkey(string ress, string findkey)
         {
 
-            int j = 0;
-            j = ress.IndexOf(findkey);
+            int j = ress.IndexOf(findkey);
             // Returns the text after the first match, or "" when findkey is absent.
             if (j < 0) return "";
             else return ress.Substring(j + findkey.Length);
