@@ -644,7 +644,7 @@ namespace voice_rec
             }
 
             sendfile = new string[1000];
-            for (int j = 0; j < 1000; j++)
+            for (int j = 0; j < sendfile.Length; j++)
             {
                 sendfile[j] = "";
             }
@@ -692,14 +692,14 @@ namespace voice_rec
             int j = 0;
             // The list has a fixed 1000 slots, and "" marks a free slot. Returns 0 when the file
             // is already listed, 1 when it is added, and -1 when the list is full.
-            for (j = 0; j < 1000; j++)
+            for (j = 0; j < sendfile.Length; j++)
             {
                 if (sendfile[j] == filename)
                 {
                     return 0;
                 }
             }
-            for (j = 0; j < 1000; j++)
+            for (j = 0; j < sendfile.Length; j++)
             {
                 if (sendfile[j] == "")
                 {
@@ -717,7 +717,7 @@ namespace voice_rec
         public void wf_deletesendfile(string filename)
         {
             // Only the first match is cleared; wf_addsendfile never stores duplicates.
-            for (int j = 0; j < 1000; j++)
+            for (int j = 0; j < sendfile.Length; j++)
             {
                 if (sendfile[j] == filename)
                 {
