@@ -70,10 +70,9 @@ namespace voice_rec
             startinfo.UseShellExecute = true;
             startinfo.WindowStyle = ProcessWindowStyle.Minimized;
 
-            Process m_Process;
             try
             {
-                m_Process = Process.Start(startinfo);
+                Process.Start(startinfo);
 
             }
             catch (Win32Exception ex)
