@@ -6,6 +6,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <sys/stat.h>
+#include <unistd.h>
 
 static char *trim(char *s)
 {
@@ -68,11 +70,19 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
 
 long WritePrivateProfileString(const char *section, const char *key, const char *val, const char *path)
 {
-    char *text = read_all(path), *p, *name;
-    FILE *f;
-    int insection = 0, done = 0, sawsection = 0;
+    char *text = read_all(path), *p, *name, *tmp = malloc(strlen(path) + 8);
+    FILE *f = NULL;
+    int insection = 0, done = 0, sawsection = 0, fd;
+    struct stat st;
     if (!text) text = calloc(1, 1);
-    if ((f = fopen(path, "wb")) == NULL) { free(text); return 0; }
+    /* The new text goes to a file beside the ini that is then renamed over it,
+     * so that a reader sees the old ini or the new one, never a part of it. */
+    sprintf(tmp, "%s.XXXXXX", path);
+    if ((fd = mkstemp(tmp)) < 0 || (f = fdopen(fd, "wb")) == NULL) {
+        if (fd >= 0) { close(fd); unlink(tmp); }
+        free(tmp); free(text); return 0;
+    }
+    if (stat(path, &st) == 0) fchmod(fd, st.st_mode & 07777); /* the ini keeps its mode */
     for (p = text; *p && !done; ) {
         char *end = strchr(p, '\n'), line[4096], copy[4096], *eq;
         size_t len = end ? (size_t)(end - p) : strlen(p);
@@ -98,7 +108,8 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
         if (!sawsection) fprintf(f, "[%s]\r\n", section);
         fprintf(f, "%s=%s\r\n", key, val);
     }
-    fclose(f);
     free(text);
+    if (fclose(f) != 0 || rename(tmp, path) != 0) { unlink(tmp); free(tmp); return 0; }
+    free(tmp);
     return 1;
 }
